@@ -1,0 +1,529 @@
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Media.Effects;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+using Dordatra;
+using Microsoft.Win32;
+using Button = System.Windows.Controls.Button;
+using KeyEventArgs = System.Windows.Input.KeyEventArgs;
+
+namespace Dordatra
+{
+    public partial class MainWindow
+    {
+        /// <summary>
+        /// Matches only when the prompt line begins with this phrase, in any letter case. The \b
+        /// keeps longer words such as "modes" from matching.
+        /// </summary>
+        private static readonly Regex RunModeAsk = new(@"^Select run mode\b", RegexOptions.IgnoreCase);
+        private static readonly Regex NextActionAsk = new(@"^Select next action\b", RegexOptions.IgnoreCase);
+
+        /// <summary>
+        /// Registered without metadata, so the default is 0 here and false for NarrowBoard.
+        /// </summary>
+        public static readonly DependencyProperty RevProperty =
+            DependencyProperty.Register(nameof(Rev), typeof(int), typeof(MainWindow));
+
+        public static readonly DependencyProperty NarrowBoardProperty =
+            DependencyProperty.Register(nameof(NarrowBoard), typeof(bool), typeof(MainWindow));
+
+        /// <summary>
+        /// Array lengths differ by key: image has 5 notes, rules has 3 and the others 6. Any step
+        /// index has to stay within its own key's array. vcu-once differs from vcu only in its
+        /// second note.
+        /// </summary>
+        private static readonly Dictionary<string, string[]> StepNotes = new()
+        {
+            ["image"] = new[] { "their turn", "current image read", "draft built", "checked by vLCM", "desired image set" },
+            ["esxi"] = new[] { "their turn", "DRS moves the VMs off", "onto the Autodeploy image", "back in vCenter", "compliant carries on by itself", "on the new image" },
+            ["vcu"] = new[] { "their round", "whole group off together", "patch from the ISO", "after the install", "group healthy again", "on the new build" },
+            ["vcu-once"] = new[] { "their round", "off together once; checked before each", "patch from the ISO", "after the install", "group healthy again", "on the new build" },
+            ["rules"] = new[] { "read; would change in a preview", "changed, then checked", "named image, checked" },
+            ["fw"] = new[] { "their turn", "DRS moves the VMs off", "through Intersight or UCS Manager", "back in vCenter", "compliant carries on by itself", "on the new firmware" },
+        };
+
+        /// <summary>
+        /// Field initializers run before the constructor body, so every element exists by the time
+        /// InitializeComponent wires events and nests them.
+        /// </summary>
+        internal Grid Root = new();
+        internal TextBlock Crumb = new();
+        internal Run CrumbGroup = new();
+        internal Run CrumbSep = new();
+        internal Run CrumbName = new();
+        internal StackPanel ToolTabs = new() { Orientation = Orientation.Horizontal };
+        internal StackPanel PageTabs = new() { Orientation = Orientation.Horizontal };
+        internal RadioButton PageHosts = new();
+        internal RadioButton PageLog = new();
+        internal RadioButton PageSummary = new();
+        internal Button InstallUpdateButton = new();
+        internal TextBlock VersionText = new();
+        internal Button MaxButton = new();
+        internal Path MaxGlyph = new();
+        internal Border ModeBadge = new();
+        internal Ellipse ModeDot = new();
+        internal TextBlock ModeText = new();
+        internal TextBlock ContextText = new();
+        internal Border UpdateBanner = new();
+        internal TextBlock UpdateBannerText = new();
+        internal Border Band = new();
+        internal Grid BandInner = new();
+        internal Canvas Floor = new();
+        internal Path FloorV = new();
+        internal Path FloorH = new();
+        internal Rectangle FloorShade = new();
+        internal Rectangle FloorGlow = new();
+        internal Grid BandGrid = new();
+        internal StackPanel BandHead = new() { Orientation = Orientation.Horizontal };
+        internal Ellipse BandDot = new();
+        internal TextBlock BandStatus = new();
+        internal TextBlock Headline = new();
+        internal TextBlock SubText = new();
+        internal StackPanel BandRight = new();
+        internal StackPanel BandCounts = new() { Orientation = Orientation.Horizontal };
+        internal TextBlock CDoneLabel = new();
+        internal TextBlock CDone = new();
+        internal TextBlock CWorkLabel = new();
+        internal TextBlock CWork = new();
+        internal Button KAskButton = new();
+        internal Border KAsk = new();
+        internal TextBlock CAsk = new();
+        internal Button KBadButton = new();
+        internal Border KBad = new();
+        internal TextBlock CBad = new();
+        internal TextBlock Elapsed = new();
+        internal StackPanel BandButtons = new() { Orientation = Orientation.Horizontal };
+        internal Button StartBandButton = new();
+        internal Button AddButton = new();
+        internal Button ExitButton = new();
+        internal Button KillButton = new();
+        internal Button RetryButton = new();
+        internal Button NewButton = new();
+        internal Grid Strip = new();
+        internal Run StripThing = new();
+        internal Run StripWhat = new();
+        internal Run StripCount = new();
+        internal Canvas RunnerLane = new();
+        internal Image Runner = new();
+        internal UniformGrid StripHost = new();
+        internal Grid StartView = new();
+        internal ColumnDefinition StartSide = new();
+        internal TextBlock VcLabel = new();
+        internal TextBox VcBox = new();
+        internal TextBlock VcHint = new();
+        internal WrapPanel RecentPanel = new();
+        internal StackPanel ScopePanel = new();
+        internal Button ScopeConnect = new();
+        internal TextBlock ScopeStatus = new();
+        internal StackPanel ScopeBody = new();
+        internal TextBox ScopeFilter = new();
+        internal StackPanel ScopeHost = new();
+        internal TextBlock ScopeSummary = new();
+        internal StackPanel ScopeDonePanel = new();
+        internal TextBlock ScopeDoneText = new();
+        internal CheckBox ScopeAllowDone = new();
+        internal RadioButton EsxiBoth = new();
+        internal RadioButton EsxiAssocOnly = new();
+        internal RadioButton EsxiRestartOnly = new();
+        internal TextBlock EsxiDoHint = new();
+        internal StackPanel EsxiImagePanel = new();
+        internal TextBox EsxiImageBox = new();
+        internal TextBlock EsxiImageHint = new();
+        internal StackPanel AdPanel = new();
+        internal TextBlock AdJobLabel = new();
+        internal Border AdJobBox = new();
+        internal RadioButton AdRulesRadio = new();
+        internal RadioButton AdHostsRadio = new();
+        internal TextBlock AdJobHint = new();
+        internal StackPanel AdRulesPanel = new();
+        internal Button AdRulesBoxPick = new();
+        internal TextBox AdRulesBox = new();
+        internal StackPanel AdHostsPanel = new();
+        internal Button AdClusterBoxPick = new();
+        internal TextBox AdClusterBox = new();
+        internal CheckBox AdAllHosts = new();
+        internal CheckBox AdIgnoreCert = new();
+        internal Button AdImageBoxPick = new();
+        internal TextBox AdImageBox = new();
+        internal StackPanel VcuPanel = new();
+        internal StackPanel VcuRows = new();
+        internal Button VcuAdd = new();
+        internal Button VcuFind = new();
+        internal DockPanel VcuIsoOne = new();
+        internal Button VcuIsoPick = new();
+        internal TextBox VcuIso = new();
+        internal StackPanel VcuIsoSites = new();
+        internal TextBlock VcuIsoHint = new();
+        internal RadioButton VcuAskCreds = new();
+        internal RadioButton VcuSavedCreds = new();
+        internal TextBlock VcuCredHint = new();
+        internal RadioButton VcuNew = new();
+        internal RadioButton VcuResume = new();
+        internal RadioButton VcuFresh = new();
+        internal TextBlock VcuStateHint = new();
+        internal Button VcuLogFolderPick = new();
+        internal TextBox VcuLogFolder = new();
+        internal StackPanel VcuPlinkPanel = new();
+        internal TextBox VcuPlinkPath = new();
+        internal CheckBox VcuStrict = new();
+        internal WrapPanel HowPanel = new();
+        internal RadioButton DryRadio = new();
+        internal TextBlock DryTitle = new();
+        internal RadioButton LiveRadio = new();
+        internal TextBlock LiveTitle = new();
+        internal TextBlock RunHint = new();
+        internal StackPanel VcuWayPanel = new();
+        internal RadioButton VcuEveryRadio = new();
+        internal RadioButton VcuOnceRadio = new();
+        internal TextBlock VcuWayHint = new();
+        internal StackPanel BatchPanel = new();
+        internal RadioButton AutoRadio = new();
+        internal RadioButton SingleRadio = new();
+        internal TextBlock BatchHint = new();
+        internal StackPanel EnginePanel = new();
+        internal RadioButton PwshRadio = new();
+        internal RadioButton WinPsRadio = new();
+        internal TextBlock PwshText = new();
+        internal StackPanel VcuLivePanel = new();
+        internal StackPanel VcuApprovalPanel = new();
+        internal TextBox VcuApprover = new();
+        internal TextBlock VcuApprovalLabel = new();
+        internal PasswordBox VcuApproval = new();
+        internal TextBlock VcuApprovalHint = new();
+        internal TextBlock VcuConfirmLabel = new();
+        internal TextBox VcuConfirm = new();
+        internal CheckBox VcuHardOff = new();
+        internal CheckBox VcuRemoveSnaps = new();
+        internal CheckBox VcuSshOff = new();
+        internal CheckBox VcuProceed = new();
+        internal CheckBox VcuSkipDry = new();
+        internal TextBlock ScriptPath = new();
+        internal TextBlock ScriptState = new();
+        internal TextBlock StartNote = new();
+        internal Button StartButton = new();
+        internal StackPanel ReadyHost = new();
+        internal TextBlock ToolChanges = new();
+        internal Grid RunView = new();
+        internal ColumnDefinition RunSide = new();
+        internal TabControl Pages = new();
+        internal TabItem BoardTab = new();
+        internal TextBlock BoardHeader = new();
+        internal TextBlock BoardTitle = new();
+        internal Border StepperWell = new();
+        internal Grid StepperGrid = new();
+        internal TextBlock BoardEmpty = new();
+        internal ItemsControl Board = new();
+        internal TextBlock BoardFoot = new();
+        internal Button LogFollowButton = new();
+        internal TextBlock LogHint = new();
+        internal ListBox LogList = new();
+        internal DataGrid SummaryGrid = new();
+        internal Border NoticeCard = new();
+        internal TextBlock NoticeText = new();
+        internal Border AskCard = new();
+        internal TextBlock AskLabel = new();
+        internal StackPanel AskHost = new();
+        internal Border KeysCard = new();
+        internal StackPanel KeysHost = new();
+        internal Border ClustersCard = new();
+        internal TextBlock ClustersLabel = new();
+        internal StackPanel LanesHost = new();
+        internal TextBlock OosLabel = new();
+        internal StackPanel OosHost = new();
+        internal StackPanel LatestHost = new();
+
+        /// <summary>
+        /// Builds the whole visual tree in code. Root gets one row per section, in the order title
+        /// bar, banner, band, strip, body, and only the last row is widened to Star so the body
+        /// takes the leftover height. StartView and RunView share the single cell of body and
+        /// overlap. StartBandButton and StartButton both go to Start_Click.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            SizeChanged += Window_SizeChanged;
+            Content = Root;
+
+            // Title bar
+            Crumb.Inlines.Add(CrumbGroup);
+            Crumb.Inlines.Add(CrumbSep);
+            Crumb.Inlines.Add(CrumbName);
+
+            PageHosts.Checked += Page_Checked;
+            PageLog.Checked += Page_Checked;
+            PageSummary.Checked += Page_Checked;
+            Fill(PageTabs, PageHosts, PageLog, PageSummary);
+
+            InstallUpdateButton.Click += InstallUpdate_Click;
+
+            var minimiseButton = new Button();
+            minimiseButton.Click += Minimise_Click;
+            MaxButton.Content = MaxGlyph;
+            MaxButton.Click += Maximise_Click;
+            var closeButton = new Button();
+            closeButton.Click += CloseWindow_Click;
+
+            ModeBadge.Child = Fill(new StackPanel { Orientation = Orientation.Horizontal }, ModeDot, ModeText);
+
+            var titleBar = Fill(new StackPanel { Orientation = Orientation.Horizontal },
+                Crumb, ToolTabs, PageTabs, InstallUpdateButton, VersionText,
+                minimiseButton, MaxButton, closeButton, ModeBadge, ContextText);
+
+            // Update banner
+            var dismissBannerButton = new Button();
+            dismissBannerButton.Click += DismissUpdateBanner_Click;
+            UpdateBanner.Child = Fill(new StackPanel { Orientation = Orientation.Horizontal }, dismissBannerButton, UpdateBannerText);
+
+            // Band
+            Band.Child = BandInner;
+            BandInner.SizeChanged += BandInner_SizeChanged;
+            Fill(Floor, FloorV, FloorH, FloorShade, FloorGlow);
+            BandGrid.SizeChanged += Band_SizeChanged;
+
+            Fill(BandHead, BandDot, BandStatus);
+
+            KAsk.Child = CAsk;
+            KAskButton.Content = KAsk;
+            KAskButton.Click += NeedsYou_Click;
+            KBad.Child = CBad;
+            KBadButton.Content = KBad;
+            KBadButton.Click += Problems_Click;
+            Fill(BandCounts, CDoneLabel, CDone, CWorkLabel, CWork, KAskButton, KBadButton);
+            Fill(BandRight, BandCounts, Elapsed);
+
+            StartBandButton.Click += Start_Click;
+            AddButton.Click += AddClusters_Click;
+            ExitButton.Click += Exit_Click;
+            KillButton.Click += Kill_Click;
+            RetryButton.Click += Retry_Click;
+            NewButton.Click += New_Click;
+            Fill(BandButtons, StartBandButton, AddButton, ExitButton, KillButton, RetryButton, NewButton);
+
+            Columns(BandGrid, Fill(new StackPanel(), BandHead, Headline, SubText), BandRight, BandButtons);
+            Fill(BandInner, Floor, BandGrid);
+
+            // Strip
+            var stripText = new TextBlock();
+            stripText.Inlines.Add(StripThing);
+            stripText.Inlines.Add(StripWhat);
+            stripText.Inlines.Add(StripCount);
+            RunnerLane.Children.Add(Runner);
+            Rows(Strip, stripText, RunnerLane, StripHost);
+
+            // Start view
+            VcBox.TextChanged += Inputs_Changed;
+
+            ScopeConnect.Click += ScopeConnect_Click;
+            ScopeFilter.TextChanged += ScopeFilter_Changed;
+            Fill(ScopeBody, ScopeFilter, ScopeHost, ScopeSummary);
+            ScopeAllowDone.Checked += ScopeAllowDone_Changed;
+            ScopeAllowDone.Unchecked += ScopeAllowDone_Changed;
+            Fill(ScopeDonePanel, ScopeDoneText, ScopeAllowDone);
+            Fill(ScopePanel, ScopeConnect, ScopeStatus, ScopeBody, ScopeDonePanel);
+
+            EsxiBoth.Checked += Inputs_Changed;
+            EsxiAssocOnly.Checked += Inputs_Changed;
+            EsxiRestartOnly.Checked += Inputs_Changed;
+
+            var pickEsxiImageButton = new Button();
+            pickEsxiImageButton.Click += PickEsxiImage_Click;
+            EsxiImageBox.TextChanged += Inputs_Changed;
+            Fill(EsxiImagePanel, pickEsxiImageButton, EsxiImageBox, EsxiImageHint);
+
+            AdRulesRadio.Checked += AdJob_Changed;
+            AdHostsRadio.Checked += AdJob_Changed;
+            AdJobBox.Child = Fill(new StackPanel { Orientation = Orientation.Horizontal }, AdRulesRadio, AdHostsRadio);
+
+            AdRulesBoxPick.Click += PickRules_Click;
+            AdRulesBox.TextChanged += Inputs_Changed;
+            Fill(AdRulesPanel, AdRulesBoxPick, AdRulesBox);
+
+            AdClusterBoxPick.Click += PickCluster_Click;
+            AdClusterBox.TextChanged += Inputs_Changed;
+            AdAllHosts.Checked += Inputs_Changed;
+            AdAllHosts.Unchecked += Inputs_Changed;
+            AdIgnoreCert.Checked += Inputs_Changed;
+            AdIgnoreCert.Unchecked += Inputs_Changed;
+            Fill(AdHostsPanel, AdClusterBoxPick, AdClusterBox, AdAllHosts, AdIgnoreCert);
+
+            AdImageBoxPick.Click += PickImage_Click;
+            AdImageBox.TextChanged += Inputs_Changed;
+            Fill(AdPanel, AdJobLabel, AdJobBox, AdJobHint, AdRulesPanel, AdHostsPanel, AdImageBoxPick, AdImageBox);
+
+            VcuAdd.Click += VcuAdd_Click;
+            VcuFind.Click += FindVcuHosts_Click;
+            VcuIsoPick.Click += PickIso_Click;
+            VcuIso.TextChanged += Inputs_Changed;
+            DockPanel.SetDock(VcuIsoPick, Dock.Right);
+            Fill(VcuIsoOne, VcuIsoPick, VcuIso);
+            VcuAskCreds.Checked += Inputs_Changed;
+            VcuSavedCreds.Checked += Inputs_Changed;
+            VcuNew.Checked += Inputs_Changed;
+            VcuResume.Checked += Inputs_Changed;
+            VcuFresh.Checked += Inputs_Changed;
+            VcuLogFolderPick.Click += PickLogFolder_Click;
+            VcuLogFolder.TextChanged += Inputs_Changed;
+
+            var pickPlinkButton = new Button();
+            pickPlinkButton.Click += PickPlink_Click;
+            Fill(VcuPlinkPanel, pickPlinkButton, VcuPlinkPath);
+
+            Fill(VcuPanel, VcuRows, VcuAdd, VcuFind, VcuIsoOne, VcuIsoSites, VcuIsoHint,
+                VcuAskCreds, VcuSavedCreds, VcuCredHint, VcuNew, VcuResume, VcuFresh, VcuStateHint,
+                VcuLogFolderPick, VcuLogFolder, VcuPlinkPanel, VcuStrict);
+
+            DryRadio.Content = DryTitle;
+            DryRadio.Checked += Inputs_Changed;
+            LiveRadio.Content = LiveTitle;
+            LiveRadio.Checked += Inputs_Changed;
+            Fill(HowPanel, DryRadio, LiveRadio);
+
+            VcuEveryRadio.Checked += Inputs_Changed;
+            VcuOnceRadio.Checked += Inputs_Changed;
+            Fill(VcuWayPanel, VcuEveryRadio, VcuOnceRadio, VcuWayHint);
+
+            AutoRadio.Checked += Inputs_Changed;
+            SingleRadio.Checked += Inputs_Changed;
+            Fill(BatchPanel, AutoRadio, SingleRadio, BatchHint);
+
+            PwshRadio.Checked += Inputs_Changed;
+            WinPsRadio.Checked += Inputs_Changed;
+            Fill(EnginePanel, PwshRadio, WinPsRadio, PwshText);
+
+            VcuApprover.TextChanged += Inputs_Changed;
+            VcuApproval.PasswordChanged += Inputs_Changed;
+            Fill(VcuApprovalPanel, VcuApprover, VcuApprovalLabel, VcuApproval, VcuApprovalHint);
+            VcuConfirm.TextChanged += Inputs_Changed;
+            VcuProceed.Checked += Inputs_Changed;
+            VcuProceed.Unchecked += Inputs_Changed;
+            VcuSkipDry.Checked += Inputs_Changed;
+            VcuSkipDry.Unchecked += Inputs_Changed;
+            Fill(VcuLivePanel, VcuApprovalPanel, VcuConfirmLabel, VcuConfirm,
+                VcuHardOff, VcuRemoveSnaps, VcuSshOff, VcuProceed, VcuSkipDry);
+
+            var browseButton = new Button();
+            browseButton.Click += Browse_Click;
+            StartButton.Click += Start_Click;
+
+            var startMain = new ScrollViewer
+            {
+                Content = Fill(new StackPanel(),
+                    VcLabel, VcBox, VcHint, RecentPanel, ScopePanel,
+                    EsxiBoth, EsxiAssocOnly, EsxiRestartOnly, EsxiDoHint, EsxiImagePanel,
+                    AdPanel, VcuPanel, HowPanel, RunHint, VcuWayPanel, BatchPanel, EnginePanel, VcuLivePanel)
+            };
+            var startRight = Fill(new StackPanel(), browseButton, ScriptPath, ScriptState, StartNote, StartButton, ReadyHost, ToolChanges);
+            StartView.ColumnDefinitions.Add(new ColumnDefinition());
+            StartView.ColumnDefinitions.Add(StartSide);
+            Grid.SetColumn(startRight, 1);
+            Fill(StartView, startMain, startRight);
+
+            // Run view
+            StepperWell.Child = StepperGrid;
+            BoardTab.Header = BoardHeader;
+            BoardTab.Content = Fill(new StackPanel(), BoardTitle, StepperWell, BoardEmpty, Board, BoardFoot);
+
+            LogFollowButton.Click += LogFollow_Click;
+            var logTab = new TabItem { Content = Fill(new StackPanel(), LogFollowButton, LogHint, LogList) };
+            var summaryTab = new TabItem { Content = SummaryGrid };
+            Pages.Items.Add(BoardTab);
+            Pages.Items.Add(logTab);
+            Pages.Items.Add(summaryTab);
+
+            NoticeCard.Child = NoticeText;
+            AskCard.Child = Fill(new StackPanel(), AskLabel, AskHost);
+            KeysCard.Child = KeysHost;
+            var openLogButton = new Button();
+            openLogButton.Click += OpenLog_Click;
+            ClustersCard.Child = Fill(new StackPanel(), ClustersLabel, LanesHost, OosLabel, OosHost, openLogButton);
+
+            var runRight = Fill(new StackPanel(), NoticeCard, AskCard, KeysCard, ClustersCard, LatestHost);
+            RunView.ColumnDefinitions.Add(new ColumnDefinition());
+            RunView.ColumnDefinitions.Add(RunSide);
+            Grid.SetColumn(runRight, 1);
+            Fill(RunView, Pages, runRight);
+
+            var body = Fill(new Grid(), StartView, RunView);
+
+            Rows(Root, titleBar, UpdateBanner, Band, Strip, body);
+            Root.RowDefinitions[Root.RowDefinitions.Count - 1].Height = new GridLength(1, GridUnitType.Star);
+        }
+
+        /// <summary>
+        /// Returns the panel so calls can nest inline. Children are added in argument order, which
+        /// sets stacking and drawing order. WPF throws if a child already has another parent.
+        /// </summary>
+        private static T Fill<T>(T panel, params UIElement[] children) where T : Panel
+        {
+            foreach (var child in children)
+                panel.Children.Add(child);
+            return panel;
+        }
+
+        /// <summary>
+        /// Appends one Auto-height row per child after any rows the grid already has. A second call
+        /// on the same grid keeps adding rows below the first set.
+        /// </summary>
+        private static void Rows(Grid grid, params UIElement[] children)
+        {
+            foreach (var child in children)
+            {
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                // Read after the Add, so Count - 1 is the row just created. On an empty grid that
+                // is row 0.
+                Grid.SetRow(child, grid.RowDefinitions.Count - 1);
+                grid.Children.Add(child);
+            }
+        }
+
+        /// <summary>
+        /// Appends one Auto-width column per child, left to right after any existing columns.
+        /// </summary>
+        private static void Columns(Grid grid, params UIElement[] children)
+        {
+            foreach (var child in children)
+            {
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                Grid.SetColumn(child, grid.ColumnDefinitions.Count - 1);
+                grid.Children.Add(child);
+            }
+        }
+
+        /// <summary>
+        /// Steps the activity strip one frame on each tick. Each entry pairs an image with how long
+        /// it stays up, in milliseconds. runnerFrames must hold at least one entry, because the
+        /// modulo by a zero count throws.
+        /// </summary>
+        private void RunnerTimer_Tick(object? sender, EventArgs e)
+        {
+            // Wraps back to frame 0 after the last one, so the strip loops for as long as the
+            // timer runs.
+            runnerFrame = (runnerFrame + 1) % runnerFrames.Count;
+            Runner.Source = runnerFrames[runnerFrame].Item1;
+            // The interval is reset after the new frame is shown, so each frame stays up for its
+            // own duration. With frames of 120 and 80 ms, the next tick comes 80 ms after the
+            // second frame appears.
+            runnerTimer.Interval = TimeSpan.FromMilliseconds(runnerFrames[runnerFrame].Item2);
+        }
+
+        private void RunnerLane_SizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            // NaN marks the runner position as unset, and it has to be cleared before ShowRunner
+            // runs on the new lane size.
+            runnerAt = double.NaN;
+
+            ShowRunner();
+        }
+
+        /// <summary>
+        /// Only exactly 1 takes the singular: 1 gives "1 host", 0 gives "0 hosts" and 3 gives "3
+        /// hosts".
+        /// </summary>
+        internal static string HostsText(int n) => n == 1 ? "1 host" : $"{n} hosts";
+    }
+}
