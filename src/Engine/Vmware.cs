@@ -14,6 +14,10 @@ public sealed record DrsVm(string Key, string Name, string Was, string Token)
     };
 }
 
+/// <summary>One DRS rule on the cluster: its key, its name and its kind in the script's words
+/// ("keep together", "keep apart", "VMs to hosts").</summary>
+public sealed record DrsRule(int Key, string Name, string Kind);
+
 /// <summary>
 /// The outcome of finding rules and setting their automation level.
 /// </summary>
@@ -69,5 +73,5 @@ public sealed record DrsResult(
     public IReadOnlyList<string> MissingVms { get; init; } = [];
 
     /// <summary>The state after the change. Null when nothing was written.</summary>
-    public (bool Correct, IReadOnlyList<int> Added, IReadOnlyList<string> Renamed)? StillLeft { get; init; }
+    public (bool Level, IReadOnlyList<int> Rules, IReadOnlyList<string> Vms)? StillLeft { get; init; }
 }

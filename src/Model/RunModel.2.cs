@@ -1771,15 +1771,3 @@ public sealed class RunModel : Observable
 	private static readonly Regex BracketRx = new(@"\[([^\]]+?)\]\s*$");
 	private static readonly Regex OptionRx = new(@"^\s*([0-9]{1,2}|[A-Z])[.)]\s+(.+)$");
 }
-
-/// <summary>
-/// One row of a list the script asks the person to pick from, read from the engine's own output.
-/// </summary>
-public sealed class PickRow
-{
-	public int Index { get; set; }
-	public string Name { get; set; } = "";
-	public string Info { get; set; } = "";
-	public string Datacenter { get; set; } = "";
-	public string? VCenter { get; set; }
-}
