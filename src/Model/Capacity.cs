@@ -214,6 +214,52 @@ public sealed class Lane
     internal HostReconnect? Recon;
     internal bool RootDeclined;
     internal bool ReconTried;
+
+    /// <summary>
+    /// Asks this lane's script to exit safely, the way the window's Exit does for one script:
+    /// E to a question that offers it, no cluster to a pick, or the E key at the next checkpoint
+    /// when nothing is asked. False when it waits on a question with no exit choice.
+    /// </summary>
+    public bool RequestExit()
+    {
+        var model = Assoc == "running" && PreModel is not null ? PreModel : Model;
+        var q = model.Question;
+        if (q != null && q.Choices.Any(c => c.Answer.Equals("E", StringComparison.OrdinalIgnoreCase)) || q != null && q.Prompt.Contains("E to exit"))
+        {
+            Asking.Answer("E");
+            model.Answered("E (exit safely)");
+        }
+        else if (q?.Kind == "pick")
+        {
+            Asking.Answer("");
+            model.Answered("none (exit safely)");
+        }
+        else if (q != null)
+        {
+            return false;
+        }
+        else
+        {
+            try
+            {
+                Asking.Key('E');
+                model.Pressed("E", "exit safely at the next checkpoint");
+            }
+            catch (System.ComponentModel.Win32Exception e)
+            {
+                model.Note("Could not press the key: " + e.Message, "bad");
+            }
+        }
+        ExitAsked = true;
+        return true;
+    }
+
+    /// <summary>Stops this lane's scripts now, the pre-check and the batch run.</summary>
+    public void Kill()
+    {
+        Pre?.Kill();
+        Run.Kill();
+    }
 }
 
 /// <summary>
