@@ -18,13 +18,6 @@ namespace Dordatra
     public partial class MainWindow
     {
         /// <summary>
-        /// Matches only when the prompt line begins with this phrase, in any letter case. The \b
-        /// keeps longer words such as "modes" from matching.
-        /// </summary>
-        private static readonly Regex RunModeAsk = new(@"^Select run mode\b", RegexOptions.IgnoreCase);
-        private static readonly Regex NextActionAsk = new(@"^Select next action\b", RegexOptions.IgnoreCase);
-
-        /// <summary>
         /// Registered without metadata, so the default is 0 here and false for NarrowBoard.
         /// </summary>
         public static readonly DependencyProperty RevProperty =

@@ -25,36 +25,31 @@ public partial class MainWindow : Window
         public string Target = "";
     }
 
-    // One remembered sign-in, with the message, server and role it was given for.
-    sealed record Remembered(string Message, string Server, string Role, Engine.SignIn Value);
-
     // One sign-in card waiting its turn.
     sealed record SignInRequest(Engine.ScriptRun Run, Model.Lane? Lane, string Message, string User);
 
-    sealed record PackageInfo(string Version, int Files);
-
     /// <summary>
     /// Refreshes this node's box, label and note from its hosts, then every node below it. With
-    /// mode.allow set, hosts already done stay patchable.
+    /// allowDone set, hosts already done stay patchable.
     /// </summary>
-    void UpdateScopeNode(ScopeNode n, ref au mode)
+    void UpdateScopeNode(ScopeNode n, bool allowDone)
     {
         var hosts = n.Hosts.ToList();
         int on = hosts.Count(h => h.Ticked), dn = hosts.Count(h => h.Done);
-        var patch = mode.allow ? hosts : hosts.Where(h => !h.Done).ToList();
+        var patch = allowDone ? hosts : hosts.Where(h => !h.Done).ToList();
         // An empty scope never counts as all done.
         bool all = hosts.Count > 0 && dn == hosts.Count;
         // The box follows only the patchable hosts: disabled when none remain, checked only when
         // each of them is ticked.
         if (n.Box is not null) { n.Box.IsEnabled = patch.Count > 0; n.Box.IsChecked = patch.Count > 0 && patch.All(h => h.Ticked); }
-        if (n.Label is not null) n.Label.Opacity = all && !mode.allow ? .45 : 1; // recedes, never vanishes
+        if (n.Label is not null) n.Label.Opacity = all && !allowDone ? .45 : 1; // recedes, never vanishes
         if (n.Note is not null)
         {
             // Amber marks a partly ticked scope above host level; a host note is never amber.
             n.Note.Foreground = n.Kind != "host" && on > 0 && on < hosts.Count ? App.B("AmberInk") : App.B("Dim");
             string target = n.Kind == "cluster" ? n.Target : "";
             string rule = n.Kind == "cluster" && !EsxiAssociate && n.Image.Length > 0 && !all ? "  ·  rule image " + n.Image : "";
-            bool allow = mode.allow;
+            bool allow = allowDone;
             // Arms are tried in order: host first, then the cluster cases from no hosts down to a
             // partial tick; the last two arms cover every other kind.
             n.Note.Text = n.Kind switch
@@ -62,16 +57,16 @@ public partial class MainWindow : Window
                 _ when n.Kind == "host" => n.Detail + (n.Image.Length > 0 ? ", image " + n.Image : "")
                     + (!n.Done ? "" : n.DoneBy == "build" ? "  ·  already on this ESXi build" : "  ·  already on this image"),
                 "cluster" when hosts.Count == 0 => "no hosts",
-                "cluster" when all && on == 0 => allow ? $"{hb(hosts.Count)}, all already on {target}" : $"already on {target}: nothing to do ({hb(hosts.Count)})",
-                "cluster" when on == 0 => $"{hb(hosts.Count)}" + (dn > 0 ? $", {dn} already on {target}" : "") + rule,
-                "cluster" when on == hosts.Count => $"whole cluster, {hb(hosts.Count)}" + rule,
+                "cluster" when all && on == 0 => allow ? $"{HostsText(hosts.Count)}, all already on {target}" : $"already on {target}: nothing to do ({HostsText(hosts.Count)})",
+                "cluster" when on == 0 => $"{HostsText(hosts.Count)}" + (dn > 0 ? $", {dn} already on {target}" : "") + rule,
+                "cluster" when on == hosts.Count => $"whole cluster, {HostsText(hosts.Count)}" + rule,
                 "cluster" => $"{on} of {hosts.Count} hosts ticked: only those are patched" + (dn > 0 ? $" ({dn} already on the image)" : "") + rule,
-                _ when on == 0 && all && !allow => $"every host is already on its image: nothing to do ({hb(hosts.Count)})",
+                _ when on == 0 && all && !allow => $"every host is already on its image: nothing to do ({HostsText(hosts.Count)})",
                 _ => on > 0 ? $"{on} of {hosts.Count} hosts ticked"
                     : $"{n.Children.Count} {(n.Kind == "vc" ? "datacenter" : "cluster")}{(n.Children.Count == 1 ? "" : "s")}, {hosts.Count} hosts" + (dn > 0 ? $", {dn} already on their image" : "")
             };
         }
-        foreach (var c in n.Children) UpdateScopeNode(c, ref mode);
+        foreach (var c in n.Children) UpdateScopeNode(c, allowDone);
     }
 
     // Answer the next queued sign-in; if the box fails, the script falls back to PowerShell's own prompt.
@@ -108,5 +103,4 @@ public partial class MainWindow : Window
 
     // A self-test parameter, or "" when the test does not set it.
     string TestParam(string k) { if (!test.Params.TryGetValue(k, out var v)) return ""; return v; }
-    string TestText(string k) { if (!test.Params.TryGetValue(k, out var v)) return ""; return v; }
 }

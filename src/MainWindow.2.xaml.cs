@@ -31,53 +31,52 @@ namespace Dordatra
                 var vc = was.VCenter.Length > 0 ? was.VCenter : scopeServer;
                 WorkUnit? again = null;
                 IReadOnlyList<LookupRow> readRows = Array.Empty<LookupRow>();
-                async Task<LookupResult> Read(Window parent, bool retry, CancellationToken token)
+                // Reads the cluster's tree again from its vCenter and offers the first of its
+                // units that is still to be run.
+                async Task<LookupResult> LookupAgain(Window? dialog, bool trust, CancellationToken cancel)
                 {
-                    var result = await Lookup.Run(
-                        LookupEngine, "tree", vc,
-                        runCredentialName: retry ? RunCredential() : "vc", credentialWord: retry ? "current window" : "vc",
-                        cancel: token,
-                        naming: settings.LookupModules, session: settings.LookupCredential, cluster: was.Cluster, datacenter: was.Datacenter);
+                    SignIn? signIn = null;
+                    // A sign-in is asked for only when no stored lookup credential is set; an
+                    // existing scope sign-in is reused before prompting.
+                    if (settings.LookupCredential.Length == 0)
+                    {
+                        signIn = scopeSignIn ?? LookupSignIn(dialog, vc, "vc", $"vCenter account for {vc}", "");
+                        if (signIn is null)
+                            return LookupResult.Fail("No sign-in was given.");
+                    }
+                    var result = await Lookup.Run(LookupEngine, "tree", vc, signIn, trust, settings.LookupModules,
+                        settings.LookupCredential, cancel, "", "");
                     if (!result.Ok)
                         return result;
-                    readRows = result.Rows;
-                    var clusterRows = result.Rows.Where(r =>
-                        r.Server.Equals(vc, StringComparison.OrdinalIgnoreCase)
-                        && r.Datacenter.Equals(was.Datacenter, StringComparison.OrdinalIgnoreCase)
-                        && r.Cluster.Equals(was.Cluster, StringComparison.OrdinalIgnoreCase)).ToList();
-                    // An empty Datacenter on the unit matches every datacenter in the tree. A host
-                    // with no row in this read is unticked and marked NotInCluster.
-                    foreach (var child in (from node in scopeRoots
-                                           where node.Name.Equals(vc, StringComparison.OrdinalIgnoreCase)
-                                           from dc in node.Children
-                                           where was.Datacenter.Length == 0 || dc.Name.Equals(was.Datacenter, StringComparison.OrdinalIgnoreCase)
-                                           from cl in dc.Children
-                                           where cl.Name.Equals(was.Cluster, StringComparison.OrdinalIgnoreCase)
-                                           from child in cl.Children select child))
-                    {
-                        var row = clusterRows.FirstOrDefault(x => x.Name.Equals(child.Name, StringComparison.OrdinalIgnoreCase));
-                        if (row == null)
-                        {
-                            if (child.Ticked)
-                            {
-                                child.Ticked = false;
-                            }
-                            child.Held = false;
-                            child.Image = "";
-                            child.State = "NotInCluster";
-                            child.Detail = "not in this cluster any more";
-                            continue;
-                        }
-                        child.Image = row.Image;
-                        child.State = row.State;
-                        child.Detail = row.Detail;
-                    }
-                    again = clusterRows.Count > 0 ? was : null;
-                    return result;
+                    // Cluster and vCenter must both match, ignoring case; an empty datacenter
+                    // matches any datacenter.
+                    var rows = result.Rows.Where(x =>
+                        x.Cluster.Equals(was.Cluster, StringComparison.OrdinalIgnoreCase)
+                        && x.Server.Equals(was.VCenter, StringComparison.OrdinalIgnoreCase)
+                        && (was.Datacenter.Length == 0
+                            || x.Datacenter.Equals(was.Datacenter, StringComparison.OrdinalIgnoreCase))).ToList();
+                    readRows = rows;
+                    ScopeTakeRead(was, rows);
+                    var choices = AddClusters.FromTree(rows, (_, _, _) => false, group.Choices.Associate, group.Choices.Image).Item1;
+                    again = choices.FirstOrDefault()?.Unit;
+                    // At most one row is offered: the first unit still to run. When there is none,
+                    // again is null and the list is empty.
+                    var clusters = choices.Take(1)
+                        .Select(c => new LookupRow(c.Name, c.Detail, c.Unit.VCenter, "", "", "", "", "", 0, 0, 0, 0))
+                        .ToList();
+                    var notes = new List<string>(result.Notes);
+                    // No rows means the cluster is missing, while rows with no choices mean every
+                    // host is on its image. Both still return success with a note, so callers
+                    // must read the notes.
+                    if (rows.Count == 0)
+                        notes.Add($"{was.Cluster} was not found in {vc}.");
+                    else if (clusters.Count == 0)
+                        notes.Add($"Every host of {was.Cluster} is already on its image: there is nothing to run again.");
+                    return new LookupResult(true, clusters, notes, "", false);
                 }
                 var pick = new PickDialog(this, "Run it again",
                     $"Run {lane.Cluster} again?", $"Read from {vc} now. Nothing there is changed. Hosts already on the image are left alone; the rest are named to the script. Same settings as this run: {JobWords(group.Choices)}, {(group.Choices.Live ? "LIVE" : "dry run")}.",
-                    false, Read)
+                    false, LookupAgain)
                 { SelectAll = true };
                 if (pick.ShowDialog() != true || pick.Picked.Count == 0 || again == null)
                     return;
@@ -132,7 +131,7 @@ namespace Dordatra
                 Refresh();
             }
         }
-        private bool ReconSingle => run != null && group == null && model != null && tool.Kind == ToolKind.EsxiBulkAuto
+        private bool ReconSingle => run != null && group == null && model != null && tool.Kind == ToolKind.Patching
             && model.Choices.Live && settings.HostReconnect && (!SelfTest.IsStandIn(CurrentScript) || reconFakeRun.Length > 0);
         private void StartReconSingle()
         {
@@ -167,12 +166,12 @@ namespace Dordatra
             if (DrsSingle && (drsSerial != model.ClusterSerial || drsState is not ("ok" or "changed")))
                 return did;
             var fake = reconFakeRun.Length > 0;
-            var key = rootTyped.Keys.FirstOrDefault(m => IsRootAskFor(m, model.Cluster)) ?? "";
+            var key = rootTyped.Keys.FirstOrDefault(m => Model.Band.IsRootAskFor(m, model.Cluster)) ?? "";
             // Without a fake file, a root password is required. It waits until one is typed or
             // declined. A decline marks the cluster handled, so the warning is noted once.
             if (!fake && key.Length == 0)
             {
-                if (!rootDeclined.Any(m => IsRootAskFor(m, model.Cluster)))
+                if (!rootDeclined.Any(m => Model.Band.IsRootAskFor(m, model.Cluster)))
                     return did; // not asked for yet: watch on
                 reconSerial = model.ClusterSerial;
                 model.Note(ReconText.NoRoot(model.Cluster), "warn");
@@ -193,10 +192,6 @@ namespace Dordatra
                 reconFakeRun, fake ? settings.ReconTiming : "");
             return did + 1;
         }
-        /// <summary>Whether a remembered password was asked for this cluster's ESXi root, as the reconnect watch words it.</summary>
-        private static bool IsRootAskFor(string message, string cluster) =>
-            message.StartsWith("ESXi root password", StringComparison.OrdinalIgnoreCase)
-            && message.Contains("'" + cluster + "'", StringComparison.OrdinalIgnoreCase);
         /// <summary>Stops every reconnect watch of the run: the short run's one, or each group's.</summary>
         private void StopReconnects()
         {
@@ -270,15 +265,10 @@ namespace Dordatra
                 runnerTimer.Interval = TimeSpan.FromMilliseconds(runnerFrames[0].Delay);
                 // Each tick shows the next frame and takes that frame's own delay as the next
                 // interval.
-                runnerTimer.Tick += (_, _) =>
-                {
-                    runnerFrame = (runnerFrame + 1) % runnerFrames.Count;
-                    Runner.Source = runnerFrames[runnerFrame].Bitmap;
-                    runnerTimer.Interval = TimeSpan.FromMilliseconds(runnerFrames[runnerFrame].Delay);
-                };
+                runnerTimer.Tick += RunnerTimer_Tick;
                 // NaN makes the next ShowRunner jump straight to place after a resize instead of
                 // animating from the old scale.
-                RunnerLane.SizeChanged += (_, _) => { runnerAt = double.NaN; ShowRunner(); };
+                RunnerLane.SizeChanged += RunnerLane_SizeChanged;
             }
             catch
             {
@@ -372,9 +362,9 @@ namespace Dordatra
             using var limit = new CancellationTokenSource(TimeSpan.FromMinutes(5));
             var result = await Lookup.Run(
                 LookupEngine, "tree", unit.VCenter.Length > 0 ? unit.VCenter : scopeServer,
-                runCredentialName: scopeSignIn, credentialWord: scopeTrust,
+                signIn: scopeSignIn, ignoreCertificate: scopeTrust,
                 cancel: limit.Token,
-                naming: settings.LookupModules, session: settings.LookupCredential, cluster: unit.Cluster, datacenter: unit.Datacenter);
+                testModules: settings.LookupModules, testCredential: settings.LookupCredential, onlyCluster: unit.Cluster, onlyDatacenter: unit.Datacenter);
             // Only a failure that comes with the 5-minute cancel gets the timeout wording. Other
             // failures pass through as they are.
             return !result.Ok && limit.IsCancellationRequested
@@ -495,7 +485,7 @@ namespace Dordatra
             if (OneVCenter() is not { } server)
                 return;
             var picked = Pick("Image profiles", "Which image profile?", "images", server, "vc",
-                "vCenter account for " + server, "");
+                "vCenter account for " + server, "", multi: false);
             if (picked.Count > 0)
                 EsxiImageBox.Text = picked[0].Name;
         }

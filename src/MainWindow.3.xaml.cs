@@ -17,7 +17,6 @@ using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
 using Dordatra.Engine;
 using Dordatra.Model;
-using Dordatra.Powerflex;
 
 namespace Dordatra;
 
@@ -44,11 +43,11 @@ public partial class MainWindow : Window
         LookupResult res;
         try
         {
-            res = await Lookup.Run(LookupEngine, "tree", vc, sign, false, settings.LookupModules, settings.LookupCredential);
+            res = await Lookup.Run(LookupEngine, "tree", vc, sign, false, settings.LookupModules, settings.LookupCredential, CancellationToken.None);
             // The read is retried with trust only for a certificate problem, and only if the
             // operator chooses Yes. The default answer is No.
             if (!res.Ok && res.CertProblem && MessageBox.Show(this, res.Error + "\n\nTrust the certificate for this read and try again?\n\nThe same goes for the read the tool makes after each cluster's live run, to check its hosts against the target image, until the tool is closed. Nothing is saved.", "Connect", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) == MessageBoxResult.Yes)
-            { res = await Lookup.Run(LookupEngine, "tree", vc, sign, true, settings.LookupModules, settings.LookupCredential); trusted = res.Ok; }
+            { res = await Lookup.Run(LookupEngine, "tree", vc, sign, true, settings.LookupModules, settings.LookupCredential, CancellationToken.None); trusted = res.Ok; }
         }
         finally { scopeBusy = false; }
         // The trust choice is kept only when the read succeeded. A failed read leaves the earlier
@@ -204,7 +203,7 @@ public partial class MainWindow : Window
         ScopeDonePanel.Visibility = doneHosts > 0 ? Visibility.Visible : Visibility.Collapsed;
         if (doneHosts > 0)
         {
-            var parts = new[] { clustersDone > 0 ? clustersDone + " whole cluster" + (clustersDone == 1 ? "" : "s") : "", partDone > 0 ? Hosts(partDone) + " in " + (clustersDone > 0 ? "other clusters" : "part-done clusters") : "" };
+            var parts = new[] { clustersDone > 0 ? clustersDone + " whole cluster" + (clustersDone == 1 ? "" : "s") : "", partDone > 0 ? HostsText(partDone) + " in " + (clustersDone > 0 ? "other clusters" : "part-done clusters") : "" };
             var said = string.Join(" and ", parts.Where(x => x.Length > 0));
             // One image is named only when every cluster with a done host is judged by the same
             // target, compared ignoring case.
@@ -283,16 +282,7 @@ public partial class MainWindow : Window
         // dialog closes.
         if (signInOpen || signInQueue.Count == 0) return;
         signInOpen = true;
-        Dispatcher.BeginInvoke(new Action(() =>
-        {
-            var q = signInQueue.Dequeue();
-            // A request whose run has already finished is dropped without a dialog, and the pump
-            // moves on to the next one.
-            if (q.Run.Finished) { signInOpen = false; PumpSignIns(); return; }
-            AnswerSignIn(q);
-            signInOpen = false;
-            PumpSignIns();
-        }));
+        Dispatcher.BeginInvoke(new Action(NextSignIn));
     }
 
     void AnswerSignIn(SignInRequest q)
@@ -307,7 +297,7 @@ public partial class MainWindow : Window
         // refused is not offered again.
         if (attempt) remembered.RemoveAll(r => r.Message == q.Message);
         var root = q.Message.StartsWith("ESXi root", StringComparison.OrdinalIgnoreCase);
-        var offers = attempt || root ? [] : Offers(q.Message);
+        var offers = attempt || root ? [] : Offers(q.Message, "", "");
         var askedUser = q.User.Length > 0 ? q.User : root ? "root" : "";
         // Without a lane, the cluster name is taken from the first single-quoted text in the
         // message, if there is one.
@@ -351,7 +341,7 @@ public partial class MainWindow : Window
             if (only && CancelSingleAtRoot(q)) return;
             Reply(q.Run, "{\"cancel\":true}");
         }
-        if (q.Lane == null) model?.ShowNotice("");
+        if (q.Lane == null) model?.ShowNotice("", false);
     }
 
     // Cancelling the root sign-in before any host is read: a run of one cluster has its script stopped here,
@@ -367,7 +357,7 @@ public partial class MainWindow : Window
         if (model.ClusterSerial <= 1)
         {
             cancelledAtRoot = true;
-            model.ShowNotice("");
+            model.ShowNotice("", false);
             model.Note("So nothing is patched: the script is stopped here. It had only asked its set-up questions; no host was touched.", "warn");
             q.Run.Kill();                                   // the script ends here
             return true;

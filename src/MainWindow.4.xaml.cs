@@ -224,8 +224,8 @@ public partial class MainWindow : Window
                     settings.LookupModules, settings.LookupCredential, token);
             }
             var s = LookupSignIn(o, server, role, signInWhat, user);
-            if (s is null) return null;
-            return await Lookup.Run(LookupEngine, kind, server, s, trust, settings.LookupModules, null, token);
+            if (s is null) return LookupResult.Fail("No sign-in was given.");
+            return await Lookup.Run(LookupEngine, kind, server, s, trust, settings.LookupModules, "", token);
         });
         return dlg.ShowDialog() == true ? dlg.Picked : new List<LookupRow>();
     }
@@ -277,7 +277,7 @@ public partial class MainWindow : Window
     {
         // Uses the first row that has a vCenter. If none does, the empty string makes PickIsoInto
         // ask for one.
-        string patched = VcuList().Select(r => r.Vcenter).FirstOrDefault(v => v.Length > 0) ?? "";
+        string patched = VcuList().Select(r => r.vc).FirstOrDefault(v => v.Length > 0) ?? "";
         PickIsoInto(VcuIso, patched);
     }
 

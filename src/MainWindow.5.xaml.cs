@@ -46,6 +46,14 @@ namespace Dordatra
                 AutomationProperties.SetName(b, tip); b.Click += (_, _) => a();
                 tools.Children.Add(b);
             }
+            TextBox tb(string text, int column)
+            {
+                var t = new TextBox { Text = text, MinHeight = 36, Margin = new Thickness(0, 0, 6, 0), FontFamily = (System.Windows.Media.FontFamily)FindResource("Mono") };
+                AutomationProperties.SetName(t, (column == 1 ? "vCenter" : column == 2 ? "ESXi host" : "VM name") + " on this row");
+                t.TextChanged += Inputs_Changed;
+                Grid.SetColumn(t, column); g.Children.Add(t);
+                return t;
+            }
             ((Panel)VcuRows).Children.Add(g);
             vcuRows.Add((vcb, hb, vmb));
             RenumberVcuRows();
@@ -73,7 +81,7 @@ namespace Dordatra
         /// A row whose vCenter and host are both blank is dropped. A row with only one of them
         /// stays, so VcuProblem can name it.
         /// </summary>
-        List<(string vc, string host, string vm)> VcuList() => vcuRows.Select(r => (r.Item1.Text.Trim(), r.Item2.Text.Trim(), "")).Where(r => r.vc.Length + r.host.Length > 0).ToList();
+        List<(string vc, string host, string vm)> VcuList() => vcuRows.Select(r => (vc: r.Item1.Text.Trim(), host: r.Item2.Text.Trim(), vm: "")).Where(r => r.vc.Length + r.host.Length > 0).ToList();
         /// <summary>
         /// A dotted-quad IP is kept whole, since cutting at the first dot would leave one octet.
         /// Any other name keeps the text before its first dot: "a12vsp3.example.local" gives

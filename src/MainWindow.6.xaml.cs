@@ -83,9 +83,9 @@ namespace Dordatra
             if (Vcu) { StartVcu(LiveRadio.IsChecked == true); return; }
             List<string> vcs = VcLines();
             if (vcs.Count == 0) { MessageBox.Show(this, "Enter the vCenter to work in.", "CP Midrange Patching Tool", MessageBoxButton.OK, MessageBoxImage.Information); VcBox.Focus(); return; }
-            // A FwCsv script connects to one vCenter, so more than one entry is refused before any
-            // confirmation.
-            if (tool!.Kind == ToolKind.FwCsv && vcs.Count > 1) { MessageBox.Show(this, "This script connects to one vCenter at a time. Enter one; when a cluster finishes you can move to another.", "CP Midrange Patching Tool", MessageBoxButton.OK, MessageBoxImage.Information); return; }
+            // A patching script connects to one vCenter, so more than one entry is refused before
+            // any confirmation.
+            if (tool!.Kind == ToolKind.Patching && vcs.Count > 1) { MessageBox.Show(this, "This script connects to one vCenter at a time. Enter one; when a cluster finishes you can move to another.", "CP Midrange Patching Tool", MessageBoxButton.OK, MessageBoxImage.Information); return; }
             bool live = LiveRadio.IsChecked == true;
             if (Ad) { StartAd(vcs, live); return; }
             if (Esxi) { StartEsxi(vcs[0], live); return; }
@@ -105,7 +105,7 @@ namespace Dordatra
                 VCenters = vcs,
                 Live = live,
                 SingleHost = SingleRadio.IsChecked == true,
-                AtOnce = tool.Parallel ? AtOnceChoice : 1,
+                AtOnce = tool.Parallel ? ClustersAtOnce : 1,
             };
             // Each entry is moved to the front, so the last one entered ends up first. For a, b
             // the list starts b, a.

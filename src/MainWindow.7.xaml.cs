@@ -267,7 +267,7 @@ public partial class MainWindow : Window
             // An "E" or "EXIT" answer whose label mentions exiting is the exit choice.
             bool exit = (c.Answer.Equals("E", StringComparison.OrdinalIgnoreCase) || c.Answer == "EXIT") && c.Label.Contains("xit");
             var b = ChoiceButton(c.Answer, c.Label, exit);
-            b.Click += (_, _) => Reply(c.Answer);
+            b.Click += (_, _) => Send(c.Answer, c.Label);
             AskHost.Children.Add(b);
         }
 
@@ -304,8 +304,9 @@ public partial class MainWindow : Window
             void SendNow()
             {
                 string v = read();
-                // An empty box is sent as a single space, so Reply is never given an empty string.
-                Reply(v.Length > 0 ? v : " ");
+                // An empty box is sent as a single space, so Send is never given an empty string.
+                // A secret answer is shown masked in the log.
+                Send(v.Length > 0 ? v : " ", q.Secure ? "(hidden)" : v);
             }
             send.Click += (_, _) => SendNow();
             box.KeyDown += (_, ke) => { if (ke.Key == Key.Enter) SendNow(); };

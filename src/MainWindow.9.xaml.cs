@@ -107,10 +107,10 @@ public partial class MainWindow : Window
             var confirmed = left.Where(e => e.PutBack).ToList();
             if (problems.Count > 0)
                 remaining.Add("An earlier patching run changed DRS on these clusters for the run, and the tool has no record that all of it was put back:\n\n" +
-                              HostQuestion(problems) + "\n\nCheck each one in vCenter and put right whatever is not as shown.");
+                              DrsRestoreText(problems) + "\n\nCheck each one in vCenter and put right whatever is not as shown.");
             if (confirmed.Count > 0)
                 remaining.Add("On these clusters an earlier run's DRS change was stopped part-way when the window closed, and was then put back. The put-back was confirmed, but a stopped change can still land late, so check each one once in vCenter:\n\n" +
-                              HostQuestion(confirmed));
+                              DrsRestoreText(confirmed));
             if (unread.Count > 0)
                 remaining.Add("The tool's reminder note from an earlier run could not be read, so the tool cannot say which clusters that run left changed. In vCenter, check the DRS level, the DRS rules and the VM overrides of the clusters this tool has patched before." +
                               "\n\nThe unreadable note is kept as:\n  " + string.Join("\n  ", unread.Select(DrsLedger.SeenName)));
@@ -150,7 +150,7 @@ public partial class MainWindow : Window
             // already present instead of adding to them.
             VcuRows.Children.Clear();
             vcuRows.Clear();
-            foreach (var row in VcuTestValue("Rows").Split(';', StringSplitOptions.RemoveEmptyEntries))
+            foreach (var row in TestParam("Rows").Split(';', StringSplitOptions.RemoveEmptyEntries))
             {
                 // Each row is "a|b|c" and missing fields become empty; for example, "vc1|x" adds
                 // the row ("vc1", "x", "").
@@ -158,18 +158,18 @@ public partial class MainWindow : Window
                 AddVcuRow(f[0], f.Length > 1 ? f[1] : "", f.Length > 2 ? f[2] : "");
             }
 
-            VcuIso.Text = VcuTestValue("IsoPath");
-            if (VcuTestValue("LogFolder").Length > 0) VcuLogFolder.Text = VcuTestValue("LogFolder");
-            if (VcuTestValue("Creds") == "saved") VcuSavedCreds.IsChecked = true;
-            if (VcuTestValue("State") == "resume") VcuResume.IsChecked = true;
-            else if (VcuTestValue("State") == "fresh") VcuFresh.IsChecked = true;
-            if (test.Live) { LiveRadio.IsChecked = true; VcuConfirm.Text = VcuTestValue("Confirm"); }
-            if (VcuTestValue("Way") == "once") VcuOnceRadio.IsChecked = true;
+            VcuIso.Text = TestParam("IsoPath");
+            if (TestParam("LogFolder").Length > 0) VcuLogFolder.Text = TestParam("LogFolder");
+            if (TestParam("Creds") == "saved") VcuSavedCreds.IsChecked = true;
+            if (TestParam("State") == "resume") VcuResume.IsChecked = true;
+            else if (TestParam("State") == "fresh") VcuFresh.IsChecked = true;
+            if (test.Live) { LiveRadio.IsChecked = true; VcuConfirm.Text = TestParam("Confirm"); }
+            if (TestParam("Way") == "once") VcuOnceRadio.IsChecked = true;
             // Runs before the approver is filled, since that field is only written when it is
             // enabled, and enabling depends on the state set above.
             ShowVcuState();
-            if (VcuTestValue("Approver").Length > 0 && VcuApprover.IsEnabled) VcuApprover.Text = VcuTestValue("Approver");
-            if (VcuTestValue("Approval").Length > 0) VcuApproval.Password = VcuTestValue("Approval");
+            if (TestParam("Approver").Length > 0 && VcuApprover.IsEnabled) VcuApprover.Text = TestParam("Approver");
+            if (TestParam("Approval").Length > 0) VcuApproval.Password = TestParam("Approval");
             UpdateLayout();
             Shot("start");
             var (p, why) = VcuParams(test.Live);
@@ -196,8 +196,8 @@ public partial class MainWindow : Window
             var vrows = VcuList();
             StartRun(new RunChoices
             {
-                VCenters = vrows.Select(r => r.VCenter).ToList(),
-                Nodes = vrows.Select(r => r.VCenter).ToList(),
+                VCenters = vrows.Select(r => r.vc).ToList(),
+                Nodes = vrows.Select(r => r.vc).ToList(),
                 Live = test.Live, LogFolder = p.TryGetValue("LogFolder", out var lf) ? lf : VcuDefaultLogFolder
             }, p);
             VcuWayNotes(p, test.Live);
@@ -206,11 +206,11 @@ public partial class MainWindow : Window
 
         if (Ad)
         {
-            if (AdTestValue("Job") == "hosts") AdHostsRadio.IsChecked = true;
-            AdRulesBox.Text = AdTestValue("DeployRules").Replace(",", Environment.NewLine);
-            AdClusterBox.Text = AdTestValue("Location");
-            AdAllHosts.IsChecked = AdTestValue("AllHosts") == "true";
-            AdImageBox.Text = AdTestValue("ImageProfileName");
+            if (TestParam("Job") == "hosts") AdHostsRadio.IsChecked = true;
+            AdRulesBox.Text = TestParam("DeployRules").Replace(",", Environment.NewLine);
+            AdClusterBox.Text = TestParam("Location");
+            AdAllHosts.IsChecked = TestParam("AllHosts") == "true";
+            AdImageBox.Text = TestParam("ImageProfileName");
             if (test.Live) LiveRadio.IsChecked = true;
             UpdateLayout();
             Shot("start");
@@ -241,7 +241,7 @@ public partial class MainWindow : Window
             Image = test.Image,
             VCenters = test.VCenters,
             // only the patching tools may run live in a self-test; any other tool gets a dry run.
-            Live = test.Live && tool.Kind is ToolKind.Patch or ToolKind.Image,
+            Live = test.Live && tool.Kind is ToolKind.Patching or ToolKind.ClusterImage,
             SingleHost = false,
             AtOnce = tool.Parallel ? test.Units.Count > 0 && test.AtOnce == 0 ? ClustersAtOnce : test.AtOnce : 1
         }, test.Params);

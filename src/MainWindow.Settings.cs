@@ -137,11 +137,6 @@ namespace Dordatra
         }
 
         /// <summary>
-        /// A value of zero means every selected cluster runs at once.
-        /// </summary>
-        private int AtOnceChoice => ClustersAtOnce;   // 0 = every selected cluster at once
-
-        /// <summary>
         /// For example, 1 gives "one cluster at a time", 3 gives "up to 3 clusters at the same
         /// time", and 0 or less gives every ticked cluster.
         /// </summary>
@@ -291,9 +286,9 @@ namespace Dordatra
             string problem = rows.Count == 0 ? null : VcuProblem(rows);
             // Every row needs both a vCenter and its ESXi host; one half-filled row keeps this
             // amber.
-            bool done = rows.Count > 0 && rows.All(r => r.VCenter.Length > 0 && r.EsxiHost.Length > 0);
+            bool done = rows.Count > 0 && rows.All(r => r.vc.Length > 0 && r.host.Length > 0);
             Row(done, "vCenters.", rows.Count == 0 ? "Not entered yet."
-                : done ? $"{rows.Count}, first {rows[0].VCenter}. Upgraded in this order."
+                : done ? $"{rows.Count}, first {rows[0].vc}. Upgraded in this order."
                 : problem ?? "Each row needs a vCenter and its ESXi host.");
             bool resume = VcuResume.IsChecked == true;
             if (VcuPerSite(rows))
@@ -315,7 +310,7 @@ namespace Dordatra
             }
             bool once = VcuOnce;
             // A group snapshot only means something with two or more named vCenters.
-            if (rows.Count(r => r.VCenter.Length > 0) >= 2)
+            if (rows.Count(r => r.vc.Length > 0) >= 2)
                 Row(true, "Group snapshot.", once
                     ? "Once, at the start. Then each vCenter is upgraded in turn with no shutdown before it; the group's services and replication are checked before each next one."
                     : "Before every vCenter: the whole group is shut down and snapshotted each round.");

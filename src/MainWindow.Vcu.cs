@@ -61,7 +61,7 @@ namespace Dordatra
                         return;
                     }
                 }
-                string list = string.Join("\n", rows.Select((r, i) => $"  {i + 1}. {r.VCenter}"));
+                string list = string.Join("\n", rows.Select((r, i) => $"  {i + 1}. {r.vc}"));
                 // The Resume key switches the dialog to resume wording and to the rule that an
                 // intact earlier group snapshot is reused.
                 bool hasGroup = p.ContainsKey("Resume");
@@ -95,8 +95,8 @@ namespace Dordatra
             // VCenters and Nodes are both filled with the vCenter names, in list order.
             StartRun(new RunChoices
             {
-                VCenters = rows.Select(r => r.VCenter).ToList(),
-                Nodes    = rows.Select(r => r.VCenter).ToList(),
+                VCenters = rows.Select(r => r.vc).ToList(),
+                Nodes    = rows.Select(r => r.vc).ToList(),
                 Live = live,
                 LogFolder = p.TryGetValue("LogFolder", out var f) ? f : VcuDefaultLogFolder,
             }, p);

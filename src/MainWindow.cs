@@ -23,7 +23,7 @@ public partial class MainWindow : Window
         var makers = new List<Func<UIElement>>();
         // parts and makers are filled in step, one key and one builder per row at the same index.
         // Add to both or to neither.
-        void Show() => Dordatra.Engine.LayoutStickiness.Apply(ClustersPanel, parts, makers, updateLayout: () => UpdateLayout());
+        void Show() => Dordatra.Engine.LayoutStickiness.Apply(LanesHost, parts, makers, updateLayout: () => UpdateLayout());
         ClustersLabel.Text = !group.PickDone
             ? "CLUSTERS"
             : "CLUSTERS  ·  " + group.Lanes.Count(l => l.State == "done") + " OF " + group.Picked.Count + " DONE";
@@ -139,7 +139,7 @@ public partial class MainWindow : Window
             actions.Children.Add(Row("Exit safely", () => lane.RequestExit(), false));
             actions.Children.Add(Row("Stop", () => { if (MessageBox.Show(this, "Stop this cluster's script now, mid-step? A draft image or snapshot may be left on its cluster. Exit safely is usually better.", "Stop now", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return; model?.Note("You stopped the script.", "bad"); lane.Kill(); BroadcastAttention(); }, true));
         }
-        if (rerun != null) actions.Children.Add(Row("Run this cluster again…", () => RerunLane(rerun), false));
+        if (rerun != null) actions.Children.Add(Row("Run this cluster again…", () => RerunCluster(rerun), false));
         if (queued != null) actions.Children.Add(Row("Take out of the queue", () => { if (group.TakeOut(queued, out string what)) model?.Note(what, "warn"); Refresh(); }, false));
         // A row with no buttons gets no empty panel.
         if (actions.Children.Count > 0) row.Children.Add(actions);
@@ -238,7 +238,7 @@ public partial class MainWindow : Window
             ? "Stop the script NOW, mid-step? vCenters may be left powered off, mid snapshot or mid install, and SSH left on. Exit safely (the script's STOP file) waits for a safe point and is the right choice unless it is stuck."
             : Ad
                 ? "Stop the script now? A rule or host it is changing may not have been checked yet, so check it by hand afterwards."
-                : tool.Kind == ToolKind.HostPatching
+                : tool.Kind == ToolKind.Patching
                     ? "Stop the script now, mid-step? Hosts may be left in Maintenance mode and Aria alerts left suppressed. Exit safely is the better choice unless it is stuck."
                     : "Stop the script now, mid-step? A draft image may be left on the cluster. Exit safely is the better choice unless it is stuck.";
         if (MessageBox.Show(this, warn, "Stop now", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
@@ -275,7 +275,7 @@ public partial class MainWindow : Window
         VcuResume.IsChecked = true;                                         // a retry resumes what is left, never starts the list again
         ShowVcuState();
         UpdateLayout();
-        StartVcu(retry: true);
+        StartVcu(live: true);
     }
 
     private void Finish()

@@ -239,11 +239,11 @@ public sealed class SelfTest
 
     public int Pick { get; init; } = 1;
 
-    public List<(string, List<string>)> Units { get; init; } = [];
+    public List<(string Name, List<string> Hosts)> Units { get; init; } = [];
 
     public string Assoc { get; init; } = "";
 
-    public List<(string, List<string>)> Add { get; init; } = [];
+    public List<(string Host, List<string> Expect)> Add { get; init; } = [];
 
     public int AddAt { get; init; } = 6;
 

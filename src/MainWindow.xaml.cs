@@ -110,8 +110,8 @@ public partial class MainWindow : Window
         // by serial so a result from an earlier block does not count. The next-action menu waits
         // while a check, set, undo or put-back is pending, or while DRS is still changed and not
         // yet put back.
-        model.HoldWhile = p => (RunModeAsk.IsMatch(p) && !(drsSerial == model.ClusterSerial && drsState is "ok" or "changed" or "dry" or "refused"))
-            || (NextActionAsk.IsMatch(p) && drsState is "checking" or "setting" or "undoing" or "changed" or "restoring");
+        model.HoldWhile = p => (Model.Band.RunModeAsk.IsMatch(p) && !(drsSerial == model.ClusterSerial && drsState is "ok" or "changed" or "dry" or "refused"))
+            || (Model.Band.NextActionAsk.IsMatch(p) && drsState is "checking" or "setting" or "undoing" or "changed" or "restoring");
         model.HoldWhy = "the tool is still working on this cluster's DRS: checking it (and " +
             "setting it for the run where that is needed) before the script's first " +
             "question, or putting it back as it was before the script's " +
@@ -175,7 +175,7 @@ public partial class MainWindow : Window
                 // changed.
                 return 1;
             }
-            if (drsState == "changed" && model.HeldPrompt is { } h && NextActionAsk.IsMatch(h))
+            if (drsState == "changed" && model.HeldPrompt is { } h && Model.Band.NextActionAsk.IsMatch(h))
             {
                 StartDrsRestoreSingle();
                 return 1;
