@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
+using System.Windows.Markup;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
@@ -232,6 +233,32 @@ namespace Dordatra
         internal StackPanel LatestHost = new();
 
         /// <summary>
+        /// A tile on the board: a dot coloured by its state, the short name, its status and detail.
+        /// </summary>
+        private const string TileXaml = @"<DataTemplate xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation"" xmlns:x=""http://schemas.microsoft.com/winfx/2006/xaml"" xmlns:d=""clr-namespace:Dordatra;assembly=Dordatra"">
+    <DataTemplate.Resources><d:StateBrush x:Key=""StateBrush""/><d:ShortHost x:Key=""ShortHost""/></DataTemplate.Resources>
+    <StackPanel Margin=""0,0,0,8"">
+        <StackPanel Orientation=""Horizontal"">
+            <Ellipse Width=""7"" Height=""7"" Margin=""0,0,8,0"" Fill=""{Binding State, Converter={StaticResource StateBrush}}""/>
+            <TextBlock Text=""{Binding Name, Converter={StaticResource ShortHost}}"" ToolTip=""{Binding Name}""/>
+        </StackPanel>
+        <TextBlock Text=""{Binding Status}"" TextWrapping=""Wrap""/>
+        <TextBlock Text=""{Binding Detail}"" TextWrapping=""Wrap""/>
+    </StackPanel>
+</DataTemplate>";
+
+        /// <summary>
+        /// A log line: its time, then its text coloured by its kind.
+        /// </summary>
+        private const string LogLineXaml = @"<DataTemplate xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation"" xmlns:x=""http://schemas.microsoft.com/winfx/2006/xaml"" xmlns:d=""clr-namespace:Dordatra;assembly=Dordatra"">
+    <DataTemplate.Resources><d:KindBrush x:Key=""KindBrush""/></DataTemplate.Resources>
+    <StackPanel Orientation=""Horizontal"">
+        <TextBlock Text=""{Binding At}"" Margin=""0,0,8,0""/>
+        <TextBlock Text=""{Binding Text}"" Foreground=""{Binding Kind, Converter={StaticResource KindBrush}}""/>
+    </StackPanel>
+</DataTemplate>";
+
+        /// <summary>
         /// Builds the whole visual tree in code. Root gets one row per section, in the order title
         /// bar, banner, band, strip, body, and only the last row is widened to Star so the body
         /// takes the leftover height. StartView and RunView share the single cell of body and
@@ -247,18 +274,22 @@ namespace Dordatra
             Crumb.Inlines.Add(CrumbSep);
             Crumb.Inlines.Add(CrumbName);
 
+            PageHosts.Content = "Hosts";
+            PageLog.Content = "Log";
+            PageSummary.Content = "Summary";
             PageHosts.Checked += Page_Checked;
             PageLog.Checked += Page_Checked;
             PageSummary.Checked += Page_Checked;
             Fill(PageTabs, PageHosts, PageLog, PageSummary);
 
+            InstallUpdateButton.Content = "Install update";
             InstallUpdateButton.Click += InstallUpdate_Click;
 
-            var minimiseButton = new Button();
+            var minimiseButton = new Button { Content = "Minimise" };
             minimiseButton.Click += Minimise_Click;
             MaxButton.Content = MaxGlyph;
             MaxButton.Click += Maximise_Click;
-            var closeButton = new Button();
+            var closeButton = new Button { Content = "Close" };
             closeButton.Click += CloseWindow_Click;
 
             ModeBadge.Child = Fill(new StackPanel { Orientation = Orientation.Horizontal }, ModeDot, ModeText);
@@ -268,7 +299,7 @@ namespace Dordatra
                 minimiseButton, MaxButton, closeButton, ModeBadge, ContextText);
 
             // Update banner
-            var dismissBannerButton = new Button();
+            var dismissBannerButton = new Button { Content = "Dismiss" };
             dismissBannerButton.Click += DismissUpdateBanner_Click;
             UpdateBanner.Child = Fill(new StackPanel { Orientation = Orientation.Horizontal }, dismissBannerButton, UpdateBannerText);
 
@@ -290,10 +321,15 @@ namespace Dordatra
             Fill(BandRight, BandCounts, Elapsed);
 
             StartBandButton.Click += Start_Click;
+            AddButton.Content = "Add clusters";
             AddButton.Click += AddClusters_Click;
+            ExitButton.Content = "Exit safely";
             ExitButton.Click += Exit_Click;
+            KillButton.Content = "Stop now";
             KillButton.Click += Kill_Click;
+            RetryButton.Content = "Retry";
             RetryButton.Click += Retry_Click;
+            NewButton.Content = "New run";
             NewButton.Click += New_Click;
             Fill(BandButtons, StartBandButton, AddButton, ExitButton, KillButton, RetryButton, NewButton);
 
@@ -309,62 +345,86 @@ namespace Dordatra
             Rows(Strip, stripText, RunnerLane, StripHost);
 
             // Start view
+            VcLabel.Text = "vCenter";
             VcBox.TextChanged += Inputs_Changed;
+            VcHint.Text = "Enter the vCenter to work in, one per line.";
 
             ScopeConnect.Click += ScopeConnect_Click;
             ScopeFilter.TextChanged += ScopeFilter_Changed;
             Fill(ScopeBody, ScopeFilter, ScopeHost, ScopeSummary);
+            ScopeAllowDone.Content = "Let them be ticked all the same";
             ScopeAllowDone.Checked += ScopeAllowDone_Changed;
             ScopeAllowDone.Unchecked += ScopeAllowDone_Changed;
             Fill(ScopeDonePanel, ScopeDoneText, ScopeAllowDone);
             Fill(ScopePanel, ScopeConnect, ScopeStatus, ScopeBody, ScopeDonePanel);
 
+            EsxiBoth.Content = "Host association, then restart";
             EsxiBoth.Checked += Inputs_Changed;
+            EsxiAssocOnly.Content = "Host association only";
             EsxiAssocOnly.Checked += Inputs_Changed;
+            EsxiRestartOnly.Content = "Restart only";
             EsxiRestartOnly.Checked += Inputs_Changed;
 
-            var pickEsxiImageButton = new Button();
+            var pickEsxiImageButton = new Button { Content = "Image profile…" };
             pickEsxiImageButton.Click += PickEsxiImage_Click;
             EsxiImageBox.TextChanged += Inputs_Changed;
             Fill(EsxiImagePanel, pickEsxiImageButton, EsxiImageBox, EsxiImageHint);
 
+            AdJobLabel.Text = "Job";
+            AdRulesRadio.Content = "Autodeploy rules";
             AdRulesRadio.Checked += AdJob_Changed;
+            AdHostsRadio.Content = "Host image associations";
             AdHostsRadio.Checked += AdJob_Changed;
             AdJobBox.Child = Fill(new StackPanel { Orientation = Orientation.Horizontal }, AdRulesRadio, AdHostsRadio);
 
+            AdRulesBoxPick.Content = "Rules…";
             AdRulesBoxPick.Click += PickRules_Click;
             AdRulesBox.TextChanged += Inputs_Changed;
             Fill(AdRulesPanel, AdRulesBoxPick, AdRulesBox);
 
+            AdClusterBoxPick.Content = "Cluster…";
             AdClusterBoxPick.Click += PickCluster_Click;
             AdClusterBox.TextChanged += Inputs_Changed;
+            AdAllHosts.Content = "Every host in this vCenter";
             AdAllHosts.Checked += Inputs_Changed;
             AdAllHosts.Unchecked += Inputs_Changed;
+            AdIgnoreCert.Content = "Ignore invalid certificate";
             AdIgnoreCert.Checked += Inputs_Changed;
             AdIgnoreCert.Unchecked += Inputs_Changed;
             Fill(AdHostsPanel, AdClusterBoxPick, AdClusterBox, AdAllHosts, AdIgnoreCert);
 
+            AdImageBoxPick.Content = "Image profile…";
             AdImageBoxPick.Click += PickImage_Click;
             AdImageBox.TextChanged += Inputs_Changed;
             Fill(AdPanel, AdJobLabel, AdJobBox, AdJobHint, AdRulesPanel, AdHostsPanel, AdImageBoxPick, AdImageBox);
 
+            VcuAdd.Content = "Add a vCenter";
             VcuAdd.Click += VcuAdd_Click;
+            VcuFind.Content = "Find the hosts";
             VcuFind.Click += FindVcuHosts_Click;
+            VcuIsoPick.Content = "Browse datastore…";
             VcuIsoPick.Click += PickIso_Click;
             VcuIso.TextChanged += Inputs_Changed;
             DockPanel.SetDock(VcuIsoPick, Dock.Right);
             Fill(VcuIsoOne, VcuIsoPick, VcuIso);
+            VcuAskCreds.Content = "Ask in this tool's sign-in box";
             VcuAskCreds.Checked += Inputs_Changed;
+            VcuSavedCreds.Content = "Saved sign-ins";
             VcuSavedCreds.Checked += Inputs_Changed;
+            VcuNew.Content = "New";
             VcuNew.Checked += Inputs_Changed;
+            VcuResume.Content = "Resume a stopped run";
             VcuResume.Checked += Inputs_Changed;
+            VcuFresh.Content = "Start fresh";
             VcuFresh.Checked += Inputs_Changed;
+            VcuLogFolderPick.Content = "Log folder…";
             VcuLogFolderPick.Click += PickLogFolder_Click;
             VcuLogFolder.TextChanged += Inputs_Changed;
 
-            var pickPlinkButton = new Button();
+            var pickPlinkButton = new Button { Content = "plink.exe…" };
             pickPlinkButton.Click += PickPlink_Click;
             Fill(VcuPlinkPanel, pickPlinkButton, VcuPlinkPath);
+            VcuStrict.Content = "Strict certificates";
 
             Fill(VcuPanel, VcuRows, VcuAdd, VcuFind, VcuIsoOne, VcuIsoSites, VcuIsoHint,
                 VcuAskCreds, VcuSavedCreds, VcuCredHint, VcuNew, VcuResume, VcuFresh, VcuStateHint,
@@ -376,22 +436,39 @@ namespace Dordatra
             LiveRadio.Checked += Inputs_Changed;
             Fill(HowPanel, DryRadio, LiveRadio);
 
+            VcuEveryRadio.Content = "Before every vCenter";
             VcuEveryRadio.Checked += Inputs_Changed;
+            VcuOnceRadio.Content = "Once, at the start";
             VcuOnceRadio.Checked += Inputs_Changed;
+            VcuWayHint.Text = "How often the whole group is shut down for its snapshot.";
             Fill(VcuWayPanel, VcuEveryRadio, VcuOnceRadio, VcuWayHint);
 
+            AutoRadio.Content = "Auto batches";
             AutoRadio.Checked += Inputs_Changed;
+            SingleRadio.Content = "One host at a time";
             SingleRadio.Checked += Inputs_Changed;
+            BatchHint.Text = "Auto sizes each group of hosts from the cluster's live capacity, never more than half the cluster.";
             Fill(BatchPanel, AutoRadio, SingleRadio, BatchHint);
 
+            PwshRadio.Content = "PowerShell 7";
             PwshRadio.Checked += Inputs_Changed;
+            WinPsRadio.Content = "Windows PowerShell 5.1";
             WinPsRadio.Checked += Inputs_Changed;
+            PwshText.Text = "PowerShell 7 is used when it is installed; otherwise Windows PowerShell 5.1.";
             Fill(EnginePanel, PwshRadio, WinPsRadio, PwshText);
 
             VcuApprover.TextChanged += Inputs_Changed;
+            VcuApprovalLabel.Text = "Password";
             VcuApproval.PasswordChanged += Inputs_Changed;
+            VcuApprovalHint.Text = "Type an approver's account name and its password, or leave the account empty and type the approval password set on this computer.";
             Fill(VcuApprovalPanel, VcuApprover, VcuApprovalLabel, VcuApproval, VcuApprovalHint);
+            VcuConfirmLabel.Text = "Type the first vCenter's short name to confirm";
             VcuConfirm.TextChanged += Inputs_Changed;
+            VcuHardOff.Content = "Hard power off";
+            VcuRemoveSnaps.Content = "Remove the snapshots";
+            VcuSshOff.Content = "Turn SSH off once all are upgraded";
+            VcuProceed.Content = "Proceed";
+            VcuSkipDry.Content = "Skip the dry run";
             VcuProceed.Checked += Inputs_Changed;
             VcuProceed.Unchecked += Inputs_Changed;
             VcuSkipDry.Checked += Inputs_Changed;
@@ -399,7 +476,8 @@ namespace Dordatra
             Fill(VcuLivePanel, VcuApprovalPanel, VcuConfirmLabel, VcuConfirm,
                 VcuHardOff, VcuRemoveSnaps, VcuSshOff, VcuProceed, VcuSkipDry);
 
-            var browseButton = new Button();
+            var browseButton = new Button { Content = "Change…" };
+            StartNote.Text = "Nothing changes until you start.";
             browseButton.Click += Browse_Click;
             StartButton.Click += Start_Click;
 
@@ -421,9 +499,14 @@ namespace Dordatra
             BoardTab.Header = BoardHeader;
             BoardTab.Content = Fill(new StackPanel(), BoardTitle, StepperWell, BoardEmpty, Board, BoardFoot);
 
+            Board.ItemTemplate = (DataTemplate)XamlReader.Parse(TileXaml);
+
+            LogFollowButton.Content = "Stop following";
             LogFollowButton.Click += LogFollow_Click;
-            var logTab = new TabItem { Content = Fill(new StackPanel(), LogFollowButton, LogHint, LogList) };
-            var summaryTab = new TabItem { Content = SummaryGrid };
+            LogHint.Text = "The newest line is kept in view.";
+            LogList.ItemTemplate = (DataTemplate)XamlReader.Parse(LogLineXaml);
+            var logTab = new TabItem { Header = "Log", Content = Fill(new StackPanel(), LogFollowButton, LogHint, LogList) };
+            var summaryTab = new TabItem { Header = "Summary", Content = SummaryGrid };
             Pages.Items.Add(BoardTab);
             Pages.Items.Add(logTab);
             Pages.Items.Add(summaryTab);
@@ -431,8 +514,9 @@ namespace Dordatra
             NoticeCard.Child = NoticeText;
             AskCard.Child = Fill(new StackPanel(), AskLabel, AskHost);
             KeysCard.Child = KeysHost;
-            var openLogButton = new Button();
+            var openLogButton = new Button { Content = "Open the log" };
             openLogButton.Click += OpenLog_Click;
+            OosLabel.Text = "OUT OF SERVICE";
             ClustersCard.Child = Fill(new StackPanel(), ClustersLabel, LanesHost, OosLabel, OosHost, openLogButton);
 
             var runRight = Fill(new StackPanel(), NoticeCard, AskCard, KeysCard, ClustersCard, LatestHost);
