@@ -103,4 +103,5 @@ public partial class MainWindow : Window
 
     // A self-test parameter, or "" when the test does not set it.
     string TestParam(string k) { if (!test.Params.TryGetValue(k, out var v)) return ""; return v; }
+    string TestText(string k) { if (!test.Params.TryGetValue(k, out var v)) return ""; return v; }
 }

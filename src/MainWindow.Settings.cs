@@ -137,6 +137,11 @@ namespace Dordatra
         }
 
         /// <summary>
+        /// How many selected clusters run at once: ClustersAtOnce, never less than one.
+        /// </summary>
+        private int AtOnceChoice => ClustersAtOnce;
+
+        /// <summary>
         /// For example, 1 gives "one cluster at a time", 3 gives "up to 3 clusters at the same
         /// time", and 0 or less gives every ticked cluster.
         /// </summary>
