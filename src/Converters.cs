@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text.RegularExpressions;
 using System.Windows.Data;
 
 namespace Dordatra;
@@ -52,7 +51,7 @@ public sealed class ShortHost : IValueConverter
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo? culture)
     {
         var name = value as string ?? "";
-        return name.Any(char.IsWhiteSpace) || Regex.IsMatch(name, @"^\d{1,3}(\.\d{1,3}){3}$") ? name : name.Split('.')[0];
+        return name.Any(char.IsWhiteSpace) ? name : MainWindow.ShortName(name);
     }
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo? culture) => Binding.DoNothing;

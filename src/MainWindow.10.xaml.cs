@@ -297,6 +297,8 @@ namespace Dordatra
             var titleBar = Fill(new StackPanel { Orientation = Orientation.Horizontal },
                 Crumb, ToolTabs, PageTabs, InstallUpdateButton, VersionText,
                 minimiseButton, MaxButton, closeButton, ModeBadge, ContextText);
+            // The window draws its own title bar: it is dragged by it, and a double click maximises.
+            titleBar.MouseLeftButtonDown += (_, e) => { if (e.ClickCount == 2) Maximise_Click(this, e); else DragMove(); };
 
             // Update banner
             var dismissBannerButton = new Button { Content = "Dismiss" };

@@ -87,7 +87,7 @@ namespace Dordatra
         /// Any other name keeps the text before its first dot: "a12vsp3.example.local" gives
         /// "a12vsp3".
         /// </summary>
-        static string ShortName(string name) => Regex.IsMatch(name, @"^\d{1,3}(\.\d{1,3}){3}$") ? name : name.Split('.')[0];
+        internal static string ShortName(string name) => Regex.IsMatch(name, @"^\d{1,3}(\.\d{1,3}){3}$") ? name : name.Split('.')[0];
         // Some sites name their vCenters FQDN-style and others by short name.
         // The site is the first letter-then-two-digits pair before "vsp".
         static string VcuSite(string vc) { var m = Regex.Match(ShortName(vc), @"([a-z]\d{2})vsp\d", RegexOptions.IgnoreCase); return m.Success ? m.Groups[1].Value.ToLowerInvariant() : ""; }

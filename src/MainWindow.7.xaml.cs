@@ -267,7 +267,7 @@ public partial class MainWindow : Window
             // An "E" or "EXIT" answer whose label mentions exiting is the exit choice.
             bool exit = (c.Answer.Equals("E", StringComparison.OrdinalIgnoreCase) || c.Answer == "EXIT") && c.Label.Contains("xit");
             var b = ChoiceButton(c.Answer, c.Label, exit);
-            b.Click += (_, _) => Send(c.Answer, c.Label);
+            b.Click += (_, _) => { if (exit && group == null) ExitAskedSingle(); Send(c.Answer, c.Label); };
             AskHost.Children.Add(b);
         }
 

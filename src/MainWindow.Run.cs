@@ -138,6 +138,8 @@ public partial class MainWindow : Window
         // DRS notes of this window are told apart from those of an earlier or another window.
         DrsLedger.RunId = Guid.NewGuid().ToString("N");
         Title = "CP Midrange Patching Tool";
+        // Its own buttons minimise, maximise and close it; maximised, it fills the work area (OnSourceInitialized).
+        WindowStyle = WindowStyle.None;
         Background = App.B("Bg");
         Foreground = App.B("Text");
         // Between BeginInit and EndInit the input handlers ignore the events that building the
@@ -161,6 +163,10 @@ public partial class MainWindow : Window
         VcuNew.IsChecked = true;
         // Nothing fills the update banner.
         UpdateBanner.Visibility = Visibility.Collapsed;
+        // The window opens on the start page, as New_Click leaves it.
+        RunView.Visibility = PageTabs.Visibility = Visibility.Collapsed;
+        NewButton.Visibility = RetryButton.Visibility = ExitButton.Visibility = KillButton.Visibility = AddButton.Visibility = Visibility.Collapsed;
+        MaxGlyph.Stroke = App.B("Text");
         foreach (var t in Tools.All)
         {
             var tab = new RadioButton { Content = t.Name, GroupName = "Tools" };
