@@ -71,12 +71,13 @@ try {
         }
         catch {
             $text = "$($_.Exception.Message) $($_.Exception.GetType().FullName)"
-            if ($Kind -eq 'vcvm' -and @($Server -split ',').Count -gt 1) {
-                # One vCenter that cannot be read does not hide what the others say.
+            $cert = $text -match 'certificate|SSL|TLS|trust relationship'
+            if ($Kind -eq 'vcvm' -and @($Server -split ',').Count -gt 1 -and -not $cert) {
+                # One vCenter that cannot be read does not hide what the others say; a certificate problem is offered a trusted retry.
                 [void]$notes.Add("$name could not be read: $($_.Exception.Message)")
                 continue
             }
-            Send @{ ok = $false; error = "$name could not be read: $($_.Exception.Message)"; cert = ($text -match 'certificate|SSL|TLS|trust relationship') }
+            Send @{ ok = $false; error = "$name could not be read: $($_.Exception.Message)"; cert = $cert }
             exit 1
         }
         if ($Kind -eq 'vcvm') {

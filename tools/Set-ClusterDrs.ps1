@@ -200,9 +200,9 @@ if ($Action -eq 'automate') {
 # restore
 $leftLevel = [bool]$Level
 $leftRules = New-Object System.Collections.ArrayList
-foreach ($k in $wantRules) { if ($missing -notcontains $k) { [void]$leftRules.Add($k) } }
+foreach ($r in @($state.rules | Where-Object { $wantRules -contains $_.key -and -not $_.enabled })) { [void]$leftRules.Add($r.key) }
 $leftVms = New-Object System.Collections.ArrayList
-foreach ($v in $wantVms) { if ($missingVms -notcontains $v.key) { [void]$leftVms.Add($v.key) } }
+foreach ($v in $wantVms) { if ($missingVms -notcontains $v.key -and ($state.vms | Where-Object { $_.key -eq $v.key }).level -ne $v.was) { [void]$leftVms.Add($v.key) } }
 try {
     if ($Level) {
         if ($state.level -ne $Level) { Set-Level $Level }

@@ -159,6 +159,7 @@ else {
 function Test-Parent { [bool](Get-Process -Id $ParentId -ErrorAction SilentlyContinue) }
 
 $watched = @{}
+$ready = $false
 $readFailed = $false
 $authStopped = $false
 while ($true) {
@@ -169,16 +170,17 @@ while ($true) {
         if ($readFailed) { Send @{ t = 'recovered' }; $readFailed = $false }
     }
     catch {
-        if ($watched.Count -eq 0) { Send @{ t = 'error'; error = $_.Exception.Message; fatal = $true }; exit 1 }
+        if (-not $ready) { Send @{ t = 'error'; error = $_.Exception.Message; fatal = $true }; exit 1 }
         if (-not $readFailed) { Send @{ t = 'error'; error = $_.Exception.Message; fatal = $false }; $readFailed = $true }
         Start-Sleep -Seconds $PollSeconds
         continue
     }
-    if ($watched.Count -eq 0) {
+    if (-not $ready) {
         $names = @($seen.Keys | Where-Object { $only.Count -eq 0 -or $only -contains $_ } | Sort-Object)
         $leftAlone = @($names | Where-Object { $seen[$_].state -eq 'Disconnected' })
         foreach ($n in $names) { $watched[$n] = @{ alone = $leftAlone -contains $n; since = $null; n = 0; next = $now; said = ''; done = $false } }
         Send @{ t = 'ready'; leftAlone = $leftAlone; hosts = $names.Count }
+        $ready = $true
     }
     foreach ($name in @($watched.Keys | Sort-Object)) {
         $w = $watched[$name]

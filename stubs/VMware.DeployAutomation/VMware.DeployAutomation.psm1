@@ -12,7 +12,6 @@ function Get-DeployRule {
             ItemList = @(
                 [pscustomobject]@{ PSTypeName = 'VMware.ImageBuilder.Types.ImageProfile'; Name = $r.image }
                 [pscustomobject]@{ PSTypeName = 'VMware.VimAutomation.ViCore.Impl.V1.Inventory.ClusterImpl'; Name = $r.cluster })
-            PatternList = @()
             Active = $r.active -ne $false
         }
     }

@@ -23,7 +23,7 @@ function Connect-VIServer {
     if ($vc.login -and (-not $Credential -or $Credential.UserName -ne $vc.login.user -or $Credential.GetNetworkCredential().Password -ne $vc.login.password)) {
         throw "Cannot complete login due to an incorrect user name or password."
     }
-    [pscustomobject]@{ Name = $Server; Version = $vc.version; Build = ''; Inventory = $vc }
+    [pscustomobject]@{ Name = $Server; Inventory = $vc }
 }
 
 function Disconnect-VIServer { param($Server, [switch]$Force, [switch]$Confirm) }
@@ -34,13 +34,8 @@ function Get-Datacenter {
 }
 
 function Get-Cluster {
-    param([string]$Name, $Location, $Server)
-    $dcs = if ($Location) { @($Location) } else { @(Get-Datacenter -Server $Server) }
-    foreach ($dc in $dcs) {
-        foreach ($cl in $dc.Inventory.clusters) {
-            if (-not $Name -or $cl.name -eq $Name) { [pscustomobject]@{ Name = $cl.name; Inventory = $cl } }
-        }
-    }
+    param($Location, $Server)
+    foreach ($cl in $Location.Inventory.clusters) { [pscustomobject]@{ Name = $cl.name; Inventory = $cl } }
 }
 
 function Get-VMHost {

@@ -106,6 +106,7 @@ public class ToolsTests : IDisposable
         var cert = Lookup("clusters", "vc01", SignIn.Value);
         Assert.False(cert.Ok);
         Assert.True(cert.CertProblem);
+        Assert.True(Lookup("vcvm", "vc01.example.test,vc01", SignIn.Value).CertProblem);
         var trusted = Lookup("clusters", "vc01", SignIn.Value, trust: true);
         Assert.True(trusted.Ok, trusted.Error);
         Assert.Equal(3, trusted.Rows.Count);
@@ -182,6 +183,9 @@ public class ToolsTests : IDisposable
         Assert.Equal("manual", (string)Cluster(fake)["level"]!);
 
         // A restore that fails after the level is back leaves the rule and the override, and says so.
+        var cl01 = file["clusters"]!["CL01"]!;
+        (cl01["level"], cl01["rules"]![0]!["enabled"], cl01["vms"]![0]!["level"]) = ("fullyAutomated", false, "fullyAutomated");
+        File.WriteAllText(fake, file.ToJsonString());
         var back = Drs("restore", fake, level: "manual", rules: "101", vms: "vm-12=partiallyAutomated");
         Assert.False(back.Ok);
         var (was, leftRules, leftVms, byHand) = DrsText.Narrow("manual", rules, vms, back);
@@ -195,40 +199,49 @@ public class ToolsTests : IDisposable
 
     // --- A Band lane -------------------------------------------------------------------------------------------------
 
-    [Fact]
-    public void ABandLaneSetsDrsPutsItBackAndChecksTheImages()
+    /// <summary>The lane notes its DRS changes in the DrsLedger: so in the ledger's collection, with the ledger in a temp folder.</summary>
+    [Collection(nameof(DrsLedger))]
+    public class BandLane
     {
-        var fake = Write("drs.json", DrsFile);
-        var stop = Path.Combine(dir, "stop");
-        // The lane's script run waits for the stop file; everything else (DRS, the image read) is PowerShell 7.
-        var engine = Write("engine.sh", $"#!/bin/sh\ncase \" $* \" in *\" -Pipe \"*) while [ ! -f '{stop}' ]; do sleep 0.2; done; exit 0;; esac\nexec '{Repo.Pwsh}' \"$@\"\n");
-        File.SetUnixFileMode(engine, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var esxi = Tools.All.First(t => t.Id == "esxi");
-        var choices = new RunChoices { VCenters = ["vc01.example.test"], AtOnce = 1, Live = true, Restart = true, Image = "ESXi-8.0U3b" };
-        var settings = new Settings { HostReconnect = false, LookupModules = Repo.File("stubs"), LookupCredential = SignIn.Value };
-        var band = new Band(esxi, Path.Combine(dir, "Patch.ps1"), engine, settings, null, fake, "", new RunModel(esxi, choices), choices,
-            new Dictionary<string, string>(), [new WorkUnit("vc01.example.test", "DC1", "CL01", new List<string>(), 3)], (_, _, _, _) => { }, () => null);
-        try
+        [Fact]
+        public void ABandLaneSetsDrsPutsItBackAndChecksTheImages()
         {
-            var lane = Assert.Single(band.Lanes);
-            foreach (var n in new[] { "esx01", "esx02", "esx03" }) lane.Model.Tiles.Add(new TileVm(n + ".example.test", "CL01"));
-            void Until(Func<bool> done)
+            using var tools = new ToolsTests();
+            var dir = tools.dir;
+            var fake = tools.Write("drs.json", DrsFile);
+            var stop = Path.Combine(dir, "stop");
+            // The lane's script run waits for the stop file; everything else (DRS, the image read) is PowerShell 7.
+            var engine = tools.Write("engine.sh", $"#!/bin/sh\ncase \" $* \" in *\" -Pipe \"*) while [ ! -f '{stop}' ]; do sleep 0.2; done; exit 0;; esac\nexec '{Repo.Pwsh}' \"$@\"\n");
+            File.SetUnixFileMode(engine, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var esxi = Tools.All.First(t => t.Id == "esxi");
+            var choices = new RunChoices { VCenters = ["vc01.example.test"], AtOnce = 1, Live = true, Restart = true, Image = "ESXi-8.0U3b" };
+            var settings = new Settings { HostReconnect = false, LookupModules = Repo.File("stubs"), LookupCredential = SignIn.Value };
+            var band = new Band(esxi, Path.Combine(dir, "Patch.ps1"), engine, settings, null, fake, "", new RunModel(esxi, choices), choices,
+                new Dictionary<string, string>(), [new WorkUnit("vc01.example.test", "DC1", "CL01", new List<string>(), 3)], (_, _, _, _) => { }, () => null);
+            var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+            try
             {
-                var until = DateTime.Now.AddSeconds(60);
-                while (!done() && DateTime.Now < until) { band.Tick(); Thread.Sleep(100); }
+                var lane = Assert.Single(band.Lanes);
+                foreach (var n in new[] { "esx01", "esx02", "esx03" }) lane.Model.Tiles.Add(new TileVm(n + ".example.test", "CL01"));
+                void Until(Func<bool> done)
+                {
+                    var until = DateTime.Now.AddSeconds(60);
+                    while (!done() && DateTime.Now < until) { band.Tick(); Thread.Sleep(100); }
+                }
+
+                Until(() => lane.Drs == "changed");
+                Assert.Equal("fullyAutomated", (string)Cluster(fake)["level"]!);
+                Assert.Contains(lane.Model.Log, l => l.Text.StartsWith("DRS on 'CL01' was Manual: set to Fully automated for this cluster."));
+
+                File.WriteAllText(stop, "");
+                Until(() => lane.Drs == "restored" && lane.Check == "done");
+                Assert.Equal(JsonNode.Parse(DrsFile)!["clusters"]!["CL01"]!.ToJsonString(), Cluster(fake).ToJsonString());
+                Assert.Equal("1 of 3 hosts is not on the target image ESXi-8.0U2: esx03.example.test.", lane.CheckWords);
+                Assert.Equal("Needs attention: " + ImageCheck.OffTarget, lane.Model.Tiles[2].Status);
             }
-
-            Until(() => lane.Drs == "changed");
-            Assert.Equal("fullyAutomated", (string)Cluster(fake)["level"]!);
-            Assert.Contains(lane.Model.Log, l => l.Text.StartsWith("DRS on 'CL01' was Manual: set to Fully automated for this cluster."));
-
-            File.WriteAllText(stop, "");
-            Until(() => lane.Drs == "restored" && lane.Check == "done");
-            Assert.Equal(JsonNode.Parse(DrsFile)!["clusters"]!["CL01"]!.ToJsonString(), Cluster(fake).ToJsonString());
-            Assert.Equal("1 of 3 hosts is not on the target image ESXi-8.0U2: esx03.example.test.", lane.CheckWords);
-            Assert.Equal("Needs attention: " + ImageCheck.OffTarget, lane.Model.Tiles[2].Status);
+            finally { band.KillEverything(); Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
         }
-        finally { band.KillEverything(); }
     }
 
     // --- Watch-HostReconnect.ps1 -------------------------------------------------------------------------------------
