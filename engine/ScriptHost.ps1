@@ -104,6 +104,19 @@ function Read-Host {
     try { Microsoft.PowerShell.Utility\Read-Host @PSBoundParameters } finally { Send-HostEvent 'answered' }
 }
 
+# Write-Host's own record holds the console's colour when no colour was asked for, so the colour asked for is kept here.
+$askedColour = @{ Value = $null }
+function Write-Host {
+    [CmdletBinding()]
+    param([Parameter(Position = 0, ValueFromPipeline = $true, ValueFromRemainingArguments = $true)][object]$Object, [switch]$NoNewline, [object]$Separator, [ConsoleColor]$ForegroundColor, [ConsoleColor]$BackgroundColor)
+    process {
+        Set-StrictMode -Off
+        $askedColour.Value = ''
+        if ($PSBoundParameters.ContainsKey('ForegroundColor')) { $askedColour.Value = "$ForegroundColor" }
+        try { Microsoft.PowerShell.Utility\Write-Host @PSBoundParameters } finally { $askedColour.Value = $null }
+    }
+}
+
 function Get-Credential {
     [CmdletBinding()]
     param([Parameter(Position = 0)][object]$Credential, [string]$Message, [string]$UserName, [string]$Title)
@@ -147,9 +160,13 @@ function Send-ScriptRecord($item) {
     if ($item -is [System.Management.Automation.InformationRecord]) {
         if ($item.Tags -contains 'PSHOST' -and $item.MessageData -is [System.Management.Automation.HostInformationMessage]) {
             $m = $item.MessageData
-            # Write-Host fills in the console's own colour when none was given: that counts as none.
-            $colour = ''
-            if ($null -ne $m.ForegroundColor -and [Enum]::IsDefined([ConsoleColor], [int]$m.ForegroundColor) -and $m.ForegroundColor -ne $Host.UI.RawUI.ForegroundColor) { $colour = "$($m.ForegroundColor)" }
+            # The colour the script's Write-Host asked for. A module's Write-Host is read from its record, where the
+            # console's own colour, filled in when none was given, counts as none.
+            $colour = $askedColour.Value
+            if ($null -eq $colour) {
+                $colour = ''
+                if ($null -ne $m.ForegroundColor -and [Enum]::IsDefined([ConsoleColor], [int]$m.ForegroundColor) -and $m.ForegroundColor -ne $Host.UI.RawUI.ForegroundColor) { $colour = "$($m.ForegroundColor)" }
+            }
             Send-HostEvent 'w' @{ x = "$($m.Message)"; c = $colour; nn = [bool]$m.NoNewLine }
             $echo = @{ Object = $m.Message; NoNewline = [bool]$m.NoNewLine }
             if ($colour) { $echo.ForegroundColor = $m.ForegroundColor }

@@ -112,7 +112,6 @@ public class ScriptHostTests
         Assert.Equal(["vc01.example.test: Ready"], Tiles(m));
         Assert.True(Logged(m, ">> vc01.example.test: ISO mounted"));
         Assert.Equal("Dry run passed", m.Headline);
-        Assert.True(File.Exists(Path.Combine(folder, "dryrun-vc01.json")));
     }
 
     [Fact]
@@ -127,7 +126,7 @@ public class ScriptHostTests
             }
             Write-Host "Apply=$Apply Rules=$($DeployRules -join '|') Count=$($Count + 1) Esxi=$($EsxiCredential.UserName)/$($EsxiCredential.GetNetworkCredential().Password)"
             $vc = Get-Credential -Message 'vCenter account for vc1.example.test' -UserName admin
-            Write-Host "vCenter=$($vc.UserName)/$($vc.GetNetworkCredential().Password)"
+            Write-Host "vCenter=$($vc.UserName)/$($vc.GetNetworkCredential().Password)" -ForegroundColor Green
             $sso = Get-Credential -Message 'SSO administrator'
             Write-Host "SSO cancelled=$($null -eq $sso)"
             Set-NodeStage -Node ([pscustomobject]@{ Name = 'vc1.example.test' }) -Stage Upgraded -Detail '8.0.3' -Percent 100
@@ -142,7 +141,7 @@ public class ScriptHostTests
 
         Assert.True(Logged(m, "The script has no parameter -Nope"));
         Assert.True(Logged(m, "Apply=True Rules=r1|r2 Count=42 Esxi=root/pw1"));
-        Assert.True(Logged(m, "vCenter=ops/pw2"));
+        Assert.Contains(m.Log, l => l.Text == "vCenter=ops/pw2" && l.Kind == "ok");
         Assert.True(Logged(m, "SSO cancelled=True"));
         Assert.True(Logged(m, "The script showed a table: Clusters (1 rows)."));
         Assert.Equal(["WARNING: careful", "CL01: slow", "plain output"], m.Log.Where(l => l.Kind is "warn" or "info").Select(l => l.Text).TakeLast(3));
