@@ -15,13 +15,13 @@ public class DrsEngineTests
     [InlineData("manual", 2, 0, 0, "DRS on 'C1' was Manual: set to Fully automated for all hosts. 2 DRS rules on 'C1' were switched off for all hosts, so its hosts can be emptied: 'Keep app together' (keep together), 'App on host 12' (VMs to hosts). Both are put back at the end: DRS to Manual, the rules switched on again.")]
     [InlineData("fullyAutomated", 0, 1, 0, "1 VM override on 'C1' was set to Fully automated for all hosts, so that VM can be moved off a host: 'db1' (was Manual). It is put back as it was at the end.")]
     [InlineData("partiallyAutomated", 1, 2, 1, "DRS on 'C1' was Partially automated: set to Fully automated for all hosts. 1 DRS rule on 'C1' was switched off for all hosts, so its hosts can be emptied: 'Keep app together' (keep together). 2 VM overrides on 'C1' were set to Fully automated for all hosts, so those VMs can be moved off a host: 'db1' (was Manual), 'web1' (was Disabled). All of it is put back at the end: DRS to Partially automated, the rule switched on again, each VM override as it was. 1 DRS rule that was already off is left off.")]
-    public void Changed_names_what_was_changed_and_how_it_goes_back(string was, int rules, int vms, int alreadyOff, string words)
+    public void ChangedNamesWhatWasChangedAndHowItGoesBack(string was, int rules, int vms, int alreadyOff, string words)
     {
         Assert.Equal(words, DrsText.Changed("C1", was, new[] { Together, OnHost }.Take(rules).ToList(), "all hosts", "at the end", alreadyOff, new[] { Db, Web }.Take(vms).ToList()));
     }
 
     [Fact]
-    public void Plan_and_action_lines_follow_what_there_is_to_change()
+    public void PlanAndActionLinesFollowWhatThereIsToChange()
     {
         var manual = new DrsResult(true, true, "manual", false, "", "") { Rules = [Together], Vms = [Db] };
         Assert.Equal("DRS on 'C1' is Manual. A live run sets it to Fully automated, and back to Manual when the cluster ends. 1 DRS rule on 'C1' is switched on: 'Keep app together' (keep together). A live run switches it off so hosts can be emptied, and back on when the cluster ends. 1 VM override on 'C1' stops a VM being moved off a host by DRS: 'db1' (Manual). A live run sets it to Fully automated, and back as it was when the cluster ends. Dry run: not changed.", DrsText.Dry("C1", manual));
@@ -35,7 +35,7 @@ public class DrsEngineTests
     }
 
     [Fact]
-    public void Restored_says_what_came_back_and_Gone_what_could_not()
+    public void RestoredSaysWhatCameBackAndGoneWhatCouldNot()
     {
         Assert.Equal("DRS on 'C1' is set back to Manual, and 1 DRS rule is switched back on: 'Keep app together' (keep together). On 'C1', 1 VM override is put back as it was: 'db1' (was Manual). 1 DRS rule could not be switched back on because it is no longer in 'C1' (removed while the run was going): 'App on host 12' (VMs to hosts).",
             DrsText.Restored("C1", "manual", [Together, OnHost], [2], [Db]));
@@ -46,7 +46,7 @@ public class DrsEngineTests
     }
 
     [Fact]
-    public void Left_and_Narrow_word_what_may_still_be_changed()
+    public void LeftAndNarrowWordWhatMayStillBeChanged()
     {
         Assert.Equal("DRS on 'C1' is still Fully automated; it was Manual. Set it back in vCenter. 1 DRS rule on 'C1' is still switched off: 'Keep app together' (keep together). Switch it back on in vCenter. Everything else was put back. Reason given: Timed out.",
             DrsText.Left("C1", "manual", [Together], " Timed out. ", sure: true));
@@ -66,14 +66,14 @@ public class DrsEngineTests
     [InlineData(true, true, false, "put DRS and its rules back by hand", "manual", "Setting DRS back to Manual and its rules back on")]
     [InlineData(false, true, false, "switch DRS rules back on by hand", "fullyAutomated", "Switching DRS rules back on")]
     [InlineData(true, false, false, "set DRS back by hand", "manual", "Setting DRS back to Manual")]
-    public void ByHand_and_RowRestoring_name_the_parts_left(bool level, bool rules, bool vms, string byHand, string was, string row)
+    public void ByHandAndRowRestoringNameThePartsLeft(bool level, bool rules, bool vms, string byHand, string was, string row)
     {
         Assert.Equal(byHand, DrsText.ByHand(level, rules, vms));
         Assert.Equal(row, DrsText.RowRestoring(was, rules ? [Together] : [], vms ? [Db] : null));
     }
 
     [Fact]
-    public void NoteUnreadable_says_where_the_note_was_kept()
+    public void NoteUnreadableSaysWhereTheNoteWasKept()
     {
         Assert.EndsWith("The unreadable note was kept as '/x/a.json'.", DrsText.NoteUnreadable("/x/a.json"));
         Assert.EndsWith("this run's note replaces it.", DrsText.NoteUnreadable(""));
@@ -88,7 +88,7 @@ public class DrsLedgerCollection;
 public class DrsLedgerEngineTests
 {
     [Fact]
-    public void Ledger_adds_puts_back_forgets_and_sets_an_unreadable_file_aside()
+    public void LedgerAddsPutsBackForgetsAndSetsAnUnreadableFileAside()
     {
         var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "h1-ledger-" + Guid.NewGuid())).FullName;
         var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");

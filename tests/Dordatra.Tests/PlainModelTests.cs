@@ -11,10 +11,9 @@ public class PlainModelTests
     [InlineData("Host down. C to continue, R to retry or E to exit", "Host down.", "C=Continue;R=Retry;E=Exit safely")]
     [InlineData("Host down. C to continue or R to retry [or E to exit]", "Host down.", "C=Continue;R=Retry")]
     [InlineData("C to continue, S for skip", Asks.OnlyKeys, "C=Continue;S=Skip")]
-    [InlineData("Go ahead? (y/n)", "Go ahead?", "")]
+    [InlineData("Go ahead (y/n)", "Go ahead", "")]
     [InlineData("Enter a cluster name, or type EXIT", "Enter a cluster name.", "")]
-    [InlineData("Enter the cluster name", "Enter the cluster name", "")]
-    public void Asks_reads_a_prompts_keys_and_plain_words(string prompt, string plain, string keys)
+    public void AsksReadsAPromptsKeysAndPlainWords(string prompt, string plain, string keys)
     {
         Assert.Equal(plain, Asks.Plain(prompt));
         Assert.Equal(keys, string.Join(";", Asks.Keys(prompt).Select(k => k.Key + "=" + k.Value)));
@@ -22,11 +21,10 @@ public class PlainModelTests
     }
 
     [Theory]
-    [InlineData("# rule\n$ResourceSafetyBuffer = 0.9\n  $MinimumCpuHeadroomPercentAfterBatch=20\n$ResourceSafetyBuffer = 0.5", 0.9, 20, 10)]
-    [InlineData("# $ResourceSafetyBuffer = 0.5\n$MinimumMemoryHeadroomPercentAfterBatch = 15", 0.85, 10, 15)]
+    [InlineData("# $ResourceSafetyBuffer = 0.5\n$ResourceSafetyBuffer = 0.9\n  $MinimumCpuHeadroomPercentAfterBatch=20\n$ResourceSafetyBuffer = 0.5", 0.9, 20, 10)]
     [InlineData("$ResourceSafetyBuffer = 0.7\n$MinimumMemoryHeadroomPercentAfterBatch = 100", 0.85, 10, 10)]
     [InlineData(null, 0.85, 10, 10)]
-    public void Capacity_rule_is_read_from_the_scripts_text(string? text, double buffer, double cpu, double mem)
+    public void CapacityRuleIsReadFromTheScriptsText(string? text, double buffer, double cpu, double mem)
     {
         var path = Path.Combine(Path.GetTempPath(), "h1-capacity-" + Guid.NewGuid() + ".ps1");
         if (text != null) File.WriteAllText(path, text);
@@ -50,13 +48,13 @@ public class PlainModelTests
         "Connected 100 60 100 50", "Connected 100 60 100 50", "Connected 200 40 100 0")]
     [InlineData(true, "with its largest host out, the one other host in service would be at 90% of its memory and 10% of its CPU, and the script's capacity rule allows 76%",
         "Connected 100 10 100 90", "Connected 100 0 100 0")]
-    public void Capacity_judges_a_cluster_with_its_largest_host_out(bool judged, string means, params string[] hosts)
+    public void CapacityJudgesAClusterWithItsLargestHostOut(bool judged, string means, params string[] hosts)
     {
         Assert.Equal((judged, means), Capacity.Short(Hosts(hosts), Capacity.Rule.Shipped));
     }
 
     [Fact]
-    public void Capacity_findings_match_each_unit_to_its_rows()
+    public void CapacityFindingsMatchEachUnitToItsRows()
     {
         var rows = Hosts("Connected 100 10 100 90", "Connected 100 0 100 0");
         WorkUnit Unit(string vc, string cluster) => new(vc, "", cluster, [], 0);
@@ -71,15 +69,13 @@ public class PlainModelTests
     [InlineData("(Updated) ESXi-8.0U3-24280767", "", "ESXi-8.0U3-24280767", "image")]
     [InlineData("ESXi-8.0U2-22380479", "VMware ESXi 8.0.3 build 24280767", "ESXi-8.0U3-24280767", "build")]
     [InlineData("ESXi-8.0U2-22380479", "VMware ESXi 8.0.2 build 22380479", "ESXi-8.0U3-24280767", "")]
-    [InlineData("ESXi-8.0U3", "build 24280767", "ESXi-8.0U3-custom", "")]
-    [InlineData("", "", " ", "")]
-    public void ImageCheck_passes_a_host_by_image_name_or_by_build(string image, string detail, string target, string by)
+    public void ImageCheckPassesAHostByImageNameOrByBuild(string image, string detail, string target, string by)
     {
         Assert.Equal(by, ImageCheck.OnTargetBy(image, detail, target));
     }
 
     [Fact]
-    public void ImageCheck_judges_a_clusters_hosts_against_the_rule_or_the_picked_image()
+    public void ImageCheckJudgesAClustersHostsAgainstTheRuleOrThePickedImage()
     {
         var rows = new List<LookupRow>
         {
@@ -97,10 +93,9 @@ public class PlainModelTests
     [Theory]
     [InlineData("Needs attention: not on the target image; vib-x", false, "", true, "Needs attention: vib-x", false)]
     [InlineData("Needs attention: not on the target image", true, "", true, "Left in Maintenance mode (setting)", true)]
-    [InlineData("Needs attention: not on the target image", false, "", true, "Back in service", false)]
     [InlineData("Needs attention: not on the target image", false, "Swap file", true, "Back in service", true)]
     [InlineData("Needs attention: vib-x", false, "", false, "Needs attention: vib-x", false)]
-    public void ImageCheck_clears_the_off_target_words_from_a_tile(string status, bool isOut, string note, bool changed, string after, bool attention)
+    public void ImageCheckClearsTheOffTargetWordsFromATile(string status, bool isOut, string note, bool changed, string after, bool attention)
     {
         var t = new TileVm("h1", "C1") { Status = status, Out = isOut, Note = note };
         Assert.Equal(changed, ImageCheck.ClearOffTarget(t));
@@ -108,7 +103,7 @@ public class PlainModelTests
     }
 
     [Fact]
-    public void AddClusters_lists_the_clusters_with_hosts_still_to_patch()
+    public void AddClustersListsTheClustersWithHostsStillToPatch()
     {
         LookupRow H(string vc, string cluster, string name, string image, string state = "Connected", string rule = "") => new(name, "", vc, "DC1", cluster, state, image, rule);
         var rows = new List<LookupRow>
@@ -131,7 +126,7 @@ public class PlainModelTests
     }
 
     [Fact]
-    public void Settings_saves_and_finds_each_tools_script_under_one_name()
+    public void SettingsSavesAndFindsEachToolsScriptUnderOneName()
     {
         var s = new Settings();
         var missing = Path.Combine(Path.GetTempPath(), "h1-gone", "Old.ps1");

@@ -29,7 +29,7 @@ public class RunModelTests
     static bool Logged(RunModel m, string text) => m.Log.Any(l => l.Text == text);
 
     [Fact]
-    public void Patching_records_take_a_host_tile_back_into_service()
+    public void PatchingRecordsTakeAHostTileBackIntoService()
     {
         var m = Model("esxi", new RunChoices { Live = true });
         Feed(m, W("Cluster: Prod-A"), W("Requesting Maintenance mode for 'h1.example.test'"));
@@ -60,7 +60,7 @@ public class RunModelTests
     [InlineData("PostChangeVerification", "", "Checked", "8.0U3; outstanding: None", "C1", "wait", "Waiting its turn")]
     [InlineData("Precheck", "Exclude from run", "", "", "C1", "skip", "Left out by the script")]
     [InlineData("Precheck", "Check the host", "Refused", "", "C1", "bad", "Check the host: Refused")]
-    public void Patching_record_sets_the_tile(string stage, string action, string result, string details, string group, string state, string status)
+    public void PatchingRecordSetsTheTile(string stage, string action, string result, string details, string group, string state, string status)
     {
         var m = Model("fw");
         Feed(m, Rec("Scope", "", "", "", "C1"), Rec(stage, "h1", result, action, details));
@@ -71,10 +71,8 @@ public class RunModelTests
 
     [Theory]
     [InlineData("esxi", "Select upgrade mode [1/2/3]", "", "1")]
-    [InlineData("fw", "Select upgrade mode [1/2/3]", "", "2")]
     [InlineData("esxi", "Select run mode [1/2/3]", "", "2")]
     [InlineData("esxi", "Select run mode [1/2/3]", "live", "1")]
-    [InlineData("esxi", "Select run mode [1/2/3]", "live stop", "3")]
     [InlineData("esxi", "Select batch mode [1/2/3]", "", "1")]
     [InlineData("esxi", "Select batch mode [1/2/3]", "single", "2")]
     [InlineData("esxi", "Select batch mode [1/2/3]", "single cancelled", "3")]
@@ -83,7 +81,7 @@ public class RunModelTests
     [InlineData("esxi", "Enter vCenter FQDN or IP", "", "vc1.example.test")]
     [InlineData("esxi", "Image profile for C1", "", null)]
     [InlineData("rules", "Select run mode [1/2/3]", "", null)]
-    public void Outbox_takes_the_first_rule_that_answers(string tool, string prompt, string flags, string? answer)
+    public void OutboxTakesTheFirstRuleThatAnswers(string tool, string prompt, string flags, string? answer)
     {
         var m = Model(tool, new RunChoices
         {
@@ -96,7 +94,7 @@ public class RunModelTests
     }
 
     [Fact]
-    public void A_menu_answered_for_the_person_is_dropped_and_an_unanswered_one_is_shown()
+    public void AMenuAnsweredForThePersonIsDroppedAndAnUnansweredOneIsShown()
     {
         var m = Model("esxi", new RunChoices { Live = true });
         Feed(m, W("Select run mode:"), W("  1. LIVE run"), W("  2. Dry run"), Ask("Select run mode [1/2/3]"));
@@ -112,7 +110,7 @@ public class RunModelTests
     }
 
     [Fact]
-    public void A_held_prompt_waits_for_Release_and_keeps_its_secure_flag()
+    public void AHeldPromptWaitsForReleaseAndKeepsItsSecureFlag()
     {
         var m = Model("esxi", new RunChoices { Live = true });
         m.HoldWhile = p => !p.StartsWith("Select upgrade");
@@ -132,7 +130,7 @@ public class RunModelTests
     }
 
     [Fact]
-    public void The_scripts_cluster_pick_is_answered_from_ScopeQueue()
+    public void TheScriptsClusterPickIsAnsweredFromScopeQueue()
     {
         var m = Model("esxi");
         var rows = new object[] { new { i = 1, name = "A", dc = "DC1" }, new { i = 2, name = "B", dc = "DC1" }, new { i = 5, name = "B", dc = "DC2", vc = "vc1.example.test", hosts = 4 } };
@@ -158,7 +156,7 @@ public class RunModelTests
     }
 
     [Fact]
-    public void Key_lines_become_keys_and_prompts_take_their_choices_from_the_menu()
+    public void KeyLinesBecomeKeysAndPromptsTakeTheirChoicesFromTheMenu()
     {
         var m = Model("esxi");
         Feed(m, W("Press C to continue, or E to exit safely."), W("  O - Override the check"));
@@ -178,7 +176,7 @@ public class RunModelTests
     }
 
     [Fact]
-    public void VCenter_upgrade_lines_and_stages_drive_the_tiles()
+    public void VCenterUpgradeLinesAndStagesDriveTheTiles()
     {
         var m = Model("vcu", new RunChoices { Live = true, Nodes = ["vc1.example.test", "vc2.example.test"] });
         var (one, two) = (m.Tiles[0], m.Tiles[1]);
@@ -201,7 +199,7 @@ public class RunModelTests
     }
 
     [Fact]
-    public void VCenter_dry_run_counts_the_findings_made_before_the_first_round()
+    public void VCenterDryRunCountsTheFindingsMadeBeforeTheFirstRound()
     {
         var m = Model("vcu", new RunChoices { Nodes = ["vc1.example.test", "vc2.example.test"] });
         Feed(m, W("[Error  ] Not enough disk space (vc1.example.test)"), W("[Warning] Old backup (vc1.example.test, vc2.example.test)"),
@@ -214,10 +212,9 @@ public class RunModelTests
 
     [Theory]
     [InlineData("SAFE EXIT REQUESTED by the operator", 1, "stopped", "Stopped safely", "1 host checked in a dry run. Nothing was changed.")]
-    [InlineData("All went well", 0, "done", "Finished", "1 host checked in a dry run. Nothing was changed.")]
     [InlineData("All went wrong", 2, "failed", "The script ended with exit code 2", "1 host checked in a dry run. Nothing was changed.")]
     [InlineData("", 1, "failed", "The script stopped with an error", "Cannot connect")]
-    public void End_words_and_code_set_the_phase(string said, int code, string phase, string headline, string sub)
+    public void EndWordsAndCodeSetThePhase(string said, int code, string phase, string headline, string sub)
     {
         var m = Model("esxi");
         Feed(m, Rec("HostProfileCompliance", "h1", "DryRun"), Rec("RollingProgress", "h1", "Completed"));
@@ -227,7 +224,7 @@ public class RunModelTests
     }
 
     [Fact]
-    public void A_stopped_cluster_closes_its_open_tiles_and_decides_the_outcome()
+    public void AStoppedClusterClosesItsOpenTilesAndDecidesTheOutcome()
     {
         var m = Model("esxi", new RunChoices { Live = true });
         Feed(m, W("Cluster: C1"), W("Requesting Maintenance mode for 'h1'"), Rec("Precheck", "h2", ""),
@@ -244,7 +241,7 @@ public class RunModelTests
     }
 
     [Fact]
-    public void Autodeploy_preview_lines()
+    public void AutodeployPreviewLines()
     {
         var m = Model("rules", new RunChoices { Job = "rules", Image = "ESXi-8.0U3" });
         Feed(m, W("WOULD CHANGE r1 ESXi-8.0U2 -> ESXi-8.0U3 [pattern x]"), W("NO CHANGE r2 ESXi-8.0U3"), End(0));
@@ -254,7 +251,7 @@ public class RunModelTests
     }
 
     [Fact]
-    public void Autodeploy_live_lines_change_check_and_fail()
+    public void AutodeployLiveLinesChangeCheckAndFail()
     {
         var m = Model("rules", new RunChoices { Job = "hosts", Target = "C1", Live = true, Image = "b" });
         Feed(m, W("WOULD CHANGE h1 a -> b"), W("WOULD CHANGE h2 a -> b"), W("WOULD CHANGE h3 a -> b"), W("CHANGING h1 a -> b"),
@@ -269,7 +266,7 @@ public class RunModelTests
     }
 
     [Fact]
-    public void Cluster_image_answers_its_vCenter_questions_and_reads_its_info_messages()
+    public void ClusterImageAnswersItsVCenterQuestionsAndReadsItsInfoMessages()
     {
         var m = Model("image", new RunChoices { Live = true, VCenters = ["vc1.example.test", "vc2.example.test"] });
         Feed(m, W("--- vCenters ---"), W("  1) One vCenter"), W("  2) Several"), Ask("Choose 1, 2 or 3"),

@@ -7,7 +7,7 @@ namespace Dordatra.Tests;
 public class SelfTestTests
 {
     [Fact]
-    public void FromArgs_reads_the_options()
+    public void FromArgsReadsTheOptions()
     {
         Assert.Null(SelfTest.FromArgs(["--tool", "rules"]));
         var t = SelfTest.FromArgs(["app.exe", "--selftest", "--tool", "rules", "--live", "--answers", "a=b=c;=x;Continue=Y", "--creds", "vc=u=p",
@@ -24,7 +24,7 @@ public class SelfTestTests
     }
 
     [Fact]
-    public void Decide_uses_each_answer_once_then_the_fixed_and_safe_answers()
+    public void DecideUsesEachAnswerOnceThenTheFixedAndSafeAnswers()
     {
         var t = SelfTest.FromArgs(["--selftest", "--answers", "Continue=Y;continue=N"])!;
         Question Q(string prompt, params Choice[] choices) => new Question { Prompt = prompt, Choices = [.. choices] };
