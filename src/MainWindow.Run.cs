@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -224,9 +223,9 @@ public partial class MainWindow : Window
                 pendingUnits, QueueSignIn,
                 () => remembered.FirstOrDefault(r => r.Message.StartsWith("vCenter account for ", StringComparison.OrdinalIgnoreCase))?.Value ?? scopeSignIn)
             {
-                // The read after each cluster's run trusts the certificate as Connect did, and
-                // brings the start page's tree up to date.
-                Trust = scopeTrust,
+                // The read after each cluster's run is the window's own, as Connect signed in and
+                // trusted, and it brings the start page's tree up to date.
+                ReadCluster = ReadClusterNow,
                 TakeRead = ScopeTakeRead,
             };
             pendingUnits = null;
@@ -361,15 +360,7 @@ public partial class MainWindow : Window
     /// <summary>Types an answer into the single script's console, as one line and Enter.</summary>
     private void Type(string text)
     {
-        if (run == null || model == null) return;
-        try
-        {
-            run.Answer(text);
-        }
-        catch (Win32Exception e)
-        {
-            model.Note("Could not type the answer: " + e.Message, "bad");
-        }
+        if (run != null && model != null) Model.Band.Type(run, model, text);
     }
 
     /// <summary>

@@ -105,8 +105,8 @@ public sealed class Band
     public bool ExitAll { get; private set; }
     /// <summary>While set the band is not over, so a cluster can still be run again in it.</summary>
     public bool KeepOpen { get; set; }
-    /// <summary>Whether the read after a cluster's run trusts the vCenter's certificate, as the read at Connect did.</summary>
-    public bool Trust { get; set; }
+    /// <summary>Reads a cluster's hosts again after its run: the window's own read, with the sign-in and trust of Connect.</summary>
+    public Func<WorkUnit, Task<LookupResult>>? ReadCluster { get; set; }
     /// <summary>Brings the window's tree up to date from the read after a cluster's run.</summary>
     public Action<WorkUnit, IReadOnlyList<LookupRow>>? TakeRead { get; set; }
 
@@ -127,7 +127,7 @@ public sealed class Band
     private bool ReconOn => Choices.Live && Choices.Restart && settings.HostReconnect
         && (!SelfTest.IsStandIn(script) || reconFake.Length > 0);
 
-    private bool CheckOn => Choices.Live && Choices.Restart && settings.HostImageCheck
+    private bool CheckOn => ReadCluster != null && Choices.Live && Choices.Restart && settings.HostImageCheck
         && (!SelfTest.IsStandIn(script) || settings.ImageCheckTest);
 
     /// <summary>The model that asks for the lane: the pre-check's while it runs, the batch run's otherwise.</summary>
@@ -278,13 +278,14 @@ public sealed class Band
                     lane.State = lane.PreModel.Phase == "failed" ? "failed" : "stopped";
                     lane.Why = "its host association did not finish" + (lane.PreModel.Sub.Length > 0 ? " (" + lane.PreModel.Sub + ")" : "") + ", so no host was restarted";
                 }
-                else if (!lane.Final && Choices.Restart)
+                else if (!lane.Final && Choices.Restart && !lane.ExitAsked)
                 {
                     Launch(lane, lane.Run, tool.ProbesJson, RunParams(lane), tool.SharePattern);
                 }
                 else if (!lane.Final)
                 {
-                    lane.State = "done";
+                    // Association only ends here; so does a lane told to exit safely during step 1.
+                    (lane.State, lane.Why) = Choices.Restart ? ("stopped", "you asked it to exit safely, so no host was restarted after its host association") : ("done", "");
                 }
                 did++;
             }
@@ -343,10 +344,23 @@ public sealed class Band
                 run.SetConsole(false);
             }
         }
-        while (model.Outbox.TryDequeue(out var a)) run.Answer(a.Answer);
+        while (model.Outbox.TryDequeue(out var a)) Type(run, model, a.Answer);
         model.Tick();
         if (did > 0) combined.Heard();
         return did;
+    }
+
+    /// <summary>Types an answer into a lane's script, as the window's Type does for one script.</summary>
+    internal static void Type(ScriptRun run, RunModel model, string text)
+    {
+        try
+        {
+            run.Answer(text);
+        }
+        catch (Win32Exception e)
+        {
+            model.Note("Could not type the answer: " + e.Message, "bad");
+        }
     }
 
     /// <summary>Writes the end event for a run that exited without one, as the window's Finish does.</summary>
@@ -447,7 +461,7 @@ public sealed class Band
     public void Answer(Lane lane, string text, string shown)
     {
         var model = AskingModel(lane);
-        lane.Asking.Answer(text);
+        Type(lane.Asking, model, text);
         model.Answered(shown);
         lane.QuestionShown = null;
         lane.QuestionSeen = model.Question;
@@ -516,7 +530,8 @@ public sealed class Band
     {
         lane.Model.Note("You cancelled the sign-in '" + message + "'.", "you");
         lane.Model.ShowNotice("", false);
-        if (IsRootAskFor(message, lane.RealCluster)) lane.RootDeclined = true;
+        // Declined, and a root password typed before is dropped, so the reconnect watch does not use it.
+        if (IsRootAskFor(message, lane.RealCluster)) (lane.RootDeclined, lane.RootUser, lane.RootBlob) = (true, "", "");
         if (message.StartsWith("ESXi root", StringComparison.OrdinalIgnoreCase) && !attempt && lane.Model.Tiles.Count == 0 && !lane.Asking.Finished)
         {
             lane.Cancelled = true;
@@ -965,16 +980,6 @@ public sealed class Band
 
     // ----- the image check after each cluster ---------------------------------------------------
 
-    private async Task<LookupResult> ReadCluster(WorkUnit unit)
-    {
-        using var limit = new CancellationTokenSource(TimeSpan.FromMinutes(5));
-        var result = await Lookup.Run(engine, "tree", unit.VCenter.Length > 0 ? unit.VCenter : Choices.VCenters.FirstOrDefault() ?? "",
-            vcSignIn(), Trust, settings.LookupModules, settings.LookupCredential, limit.Token, unit.Cluster, unit.Datacenter);
-        // Only a failure that comes with the 5-minute cancel gets the timeout wording.
-        return !result.Ok && limit.IsCancellationRequested
-            ? LookupResult.Fail("the vCenter did not answer within 5 minutes") : result;
-    }
-
     private int CheckTick(Lane lane)
     {
         if (!CheckOn || lane.Unit is not { } unit) return 0;
@@ -983,7 +988,7 @@ public sealed class Band
             // Once, after a batch run that really ran and was not cancelled.
             if (!lane.Final || lane.Check.Length > 0 || lane.Run.ProcessId == 0 || lane.Cancelled) return 0;
             lane.Check = "reading";
-            lane.CheckTask = ReadCluster(unit);
+            lane.CheckTask = ReadCluster!(unit);
             return 1;
         }
         if (!lane.CheckTask.IsCompleted) return 0;

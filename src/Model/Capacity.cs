@@ -226,12 +226,12 @@ public sealed class Lane
         var q = model.Question;
         if (q != null && q.Choices.Any(c => c.Answer.Equals("E", StringComparison.OrdinalIgnoreCase)) || q != null && q.Prompt.Contains("E to exit"))
         {
-            Asking.Answer("E");
+            Band.Type(Asking, model, "E");
             model.Answered("E (exit safely)");
         }
         else if (q?.Kind == "pick")
         {
-            Asking.Answer("");
+            Band.Type(Asking, model, "");
             model.Answered("none (exit safely)");
         }
         else if (q != null)

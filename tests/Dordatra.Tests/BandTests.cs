@@ -257,6 +257,23 @@ public class BandTests : IDisposable
     }
 
     [Fact]
+    public void AnExitAskedDuringTheHostAssociationRestartsNoHost()
+    {
+        var engine = Path.Combine(dir, "done.sh");
+        File.WriteAllText(engine, "#!/bin/sh\nexit 0\n");
+        File.SetUnixFileMode(engine, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var choices = new RunChoices { VCenters = ["vc1.example.test"], Associate = true, Restart = true, Image = "ESXi-8.0U3b" };
+        var band = new Band(Esxi, Path.Combine(dir, "Patch.ps1"), engine, new Settings { DrsCheck = false, HostReconnect = false }, null, "", "",
+            new RunModel(Esxi, choices), choices, new Dictionary<string, string>(), [Unit("A")], (_, _, _, _) => { }, () => null);
+        var a = band.Lanes[0];
+        a.ExitAsked = true;
+        Until(band, () => a.Final);
+
+        // Step 1 went through; the restart script is never started.
+        Assert.Equal(("done", "stopped", 0), (a.Assoc, a.State, a.Run.ProcessId));
+    }
+
+    [Fact]
     public void HostCountsAndTally()
     {
         var band = Make(2, false, Unit("A"), Unit("B"), new WorkUnit("vc1.example.test", "DC1", "C", ["c1", "c2"], 9) { Expect = ["c1"] });

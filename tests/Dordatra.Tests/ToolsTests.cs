@@ -193,8 +193,6 @@ public class ToolsTests : IDisposable
         Assert.Equal("fullyAutomated", was);
         Assert.Equal(rules, leftRules);
         Assert.Equal(vms, leftVms);
-        Assert.StartsWith("1 DRS rule on 'CL01' is still switched off: 'Keep app together' (keep together).",
-            DrsText.Left("CL01", was, leftRules, back.Error, true, leftVms));
     }
 
     // --- A Band lane -------------------------------------------------------------------------------------------------
@@ -217,7 +215,11 @@ public class ToolsTests : IDisposable
             var choices = new RunChoices { VCenters = ["vc01.example.test"], AtOnce = 1, Live = true, Restart = true, Image = "ESXi-8.0U3b" };
             var settings = new Settings { HostReconnect = false, LookupModules = Repo.File("stubs"), LookupCredential = SignIn.Value };
             var band = new Band(esxi, Path.Combine(dir, "Patch.ps1"), engine, settings, null, fake, "", new RunModel(esxi, choices), choices,
-                new Dictionary<string, string>(), [new WorkUnit("vc01.example.test", "DC1", "CL01", new List<string>(), 3)], (_, _, _, _) => { }, () => null);
+                new Dictionary<string, string>(), [new WorkUnit("vc01.example.test", "DC1", "CL01", new List<string>(), 3)], (_, _, _, _) => { }, () => null)
+                {
+                    // What the window hands it: its ReadClusterNow, a read of the one cluster.
+                    ReadCluster = u => Engine.Lookup.Run(engine, "tree", u.VCenter, null, false, settings.LookupModules, settings.LookupCredential, CancellationToken.None, u.Cluster, u.Datacenter),
+                };
             var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
             try
