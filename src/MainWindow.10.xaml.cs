@@ -233,7 +233,7 @@ namespace Dordatra
         internal StackPanel LatestHost = new();
 
         /// <summary>
-        /// A tile on the board: a dot coloured by its state, the short name, its status and detail.
+        /// A tile on the board: a dot coloured by its state, the short name, its status, detail and reconnect words.
         /// </summary>
         private const string TileXaml = @"<DataTemplate xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation"" xmlns:x=""http://schemas.microsoft.com/winfx/2006/xaml"" xmlns:d=""clr-namespace:Dordatra;assembly=Dordatra"">
     <DataTemplate.Resources><d:StateBrush x:Key=""StateBrush""/><d:ShortHost x:Key=""ShortHost""/></DataTemplate.Resources>
@@ -244,6 +244,7 @@ namespace Dordatra
         </StackPanel>
         <TextBlock Text=""{Binding Status}"" TextWrapping=""Wrap""/>
         <TextBlock Text=""{Binding Detail}"" TextWrapping=""Wrap""/>
+        <TextBlock Text=""{Binding Recon}"" TextWrapping=""Wrap""/>
     </StackPanel>
 </DataTemplate>";
 

@@ -344,7 +344,7 @@ namespace Dordatra
         private string ScopeJudgedNow =>
             (EsxiAssociate ? "a|" : "r|") + EsxiImageBox.Text.Trim();
         private bool Esxi => tool.Id == "esxi";
-        private bool UsePwsh => ScriptRun.Pwsh() != null && test?.Engine != "powershell";
+        private bool UsePwsh => ScriptRun.Pwsh() != null && test?.Engine != "powershell" && WinPsRadio.IsChecked != true;
         /// <summary>
         /// Each mode is on unless the opposite "only" box is ticked.
         /// </summary>

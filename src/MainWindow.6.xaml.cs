@@ -117,7 +117,9 @@ namespace Dordatra
             // Only the 12 most recent vCenters are kept.
             if (settings.RecentVCenters.Count > 12) settings.RecentVCenters.RemoveRange(12, settings.RecentVCenters.Count - 12);
             settings.Save();
-            StartRun(choices, new Dictionary<string, string>());
+            var ps = new Dictionary<string, string>();
+            if (tool.Kind == ToolKind.ClusterImage && !live) ps["WhatIf"] = "true";
+            StartRun(choices, ps);
         }
 
         /// <summary>

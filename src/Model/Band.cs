@@ -1014,6 +1014,8 @@ public sealed class Band
         var off = new List<string>();
         foreach (var h in hosts)
         {
+            // A unit that names its hosts is judged on those alone.
+            if (!unit.Whole && !unit.Hosts.Contains(h.Host, StringComparer.OrdinalIgnoreCase)) continue;
             var t = lane.Model.Tiles.FirstOrDefault(x => x.Name.Equals(h.Host, StringComparison.OrdinalIgnoreCase));
             if (t == null) continue;
             seen++;

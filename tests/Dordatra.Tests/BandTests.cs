@@ -28,13 +28,7 @@ public class BandTests : IDisposable
     /// <summary>A band as StartRun makes it; sleeping lanes unless <paramref name="fails"/>.</summary>
     Band Make(int atOnce, bool fails, params WorkUnit[] units)
     {
-        var engine = Path.Combine(dir, "missing-engine");
-        if (!fails)
-        {
-            engine = Path.Combine(dir, "engine.sh");
-            File.WriteAllText(engine, "#!/bin/sh\nexec sleep 60\n");
-            File.SetUnixFileMode(engine, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        }
+        var engine = fails ? Path.Combine(dir, "missing-engine") : Shell("engine.sh", "exec sleep 60");
         var choices = new RunChoices { VCenters = ["vc1.example.test"], AtOnce = atOnce };
         combined = new RunModel(Esxi, choices);
         var settings = new Settings { DrsCheck = false, HostReconnect = false, HostImageCheck = false };
@@ -43,6 +37,15 @@ public class BandTests : IDisposable
             (run, lane, message, user) => signIns.Add((run, lane, message, user)), () => null);
         bands.Add(band);
         return band;
+    }
+
+    /// <summary>A shell script in the temp folder that stands in for the engine.</summary>
+    string Shell(string name, string body)
+    {
+        var engine = Path.Combine(dir, name);
+        File.WriteAllText(engine, "#!/bin/sh\n" + body + "\n");
+        File.SetUnixFileMode(engine, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return engine;
     }
 
     static WorkUnit Unit(string cluster, int hosts = 0) => new("vc1.example.test", "DC1", cluster, new List<string>(), hosts);
@@ -259,11 +262,8 @@ public class BandTests : IDisposable
     [Fact]
     public void AnExitAskedDuringTheHostAssociationRestartsNoHost()
     {
-        var engine = Path.Combine(dir, "done.sh");
-        File.WriteAllText(engine, "#!/bin/sh\nexit 0\n");
-        File.SetUnixFileMode(engine, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var choices = new RunChoices { VCenters = ["vc1.example.test"], Associate = true, Restart = true, Image = "ESXi-8.0U3b" };
-        var band = new Band(Esxi, Path.Combine(dir, "Patch.ps1"), engine, new Settings { DrsCheck = false, HostReconnect = false }, null, "", "",
+        var band = new Band(Esxi, Path.Combine(dir, "Patch.ps1"), Shell("done.sh", "exit 0"), new Settings { DrsCheck = false, HostReconnect = false }, null, "", "",
             new RunModel(Esxi, choices), choices, new Dictionary<string, string>(), [Unit("A")], (_, _, _, _) => { }, () => null);
         var a = band.Lanes[0];
         a.ExitAsked = true;
@@ -271,6 +271,26 @@ public class BandTests : IDisposable
 
         // Step 1 went through; the restart script is never started.
         Assert.Equal(("done", "stopped", 0), (a.Assoc, a.State, a.Run.ProcessId));
+    }
+
+    [Fact]
+    public void TheImageCheckOfAUnitThatNamesHostsJudgesOnlyThose()
+    {
+        var choices = new RunChoices { VCenters = ["vc1.example.test"], Live = true, Restart = true };
+        // h1 is on the rule's image; h2 to h5 are not, and only h1 and h2 are in the run.
+        var rows = Enumerable.Range(1, 5).Select(i => new LookupRow("h" + i, "", "vc1.example.test", "DC1", "A", "Connected",
+            i == 1 ? "ESXi-8.0U3b" : "ESXi-8.0U2", "ESXi-8.0U3b")).ToList();
+        var band = new Band(Esxi, Path.Combine(dir, "Patch.ps1"), Shell("done.sh", "exit 0"), new Settings { DrsCheck = false, HostReconnect = false }, null, "", "",
+            new RunModel(Esxi, choices), choices, new Dictionary<string, string>(), [new WorkUnit("vc1.example.test", "DC1", "A", ["h1", "h2"], 5)], (_, _, _, _) => { }, () => null)
+        {
+            ReadCluster = _ => Task.FromResult(new LookupResult(true, rows, [], "", false)),
+        };
+        var a = band.Lanes[0];
+        foreach (var r in rows) a.Model.Tiles.Add(new TileVm(r.Name, "A"));
+        Until(band, () => a.Check == "done");
+
+        Assert.Equal("1 of 2 hosts is not on the target image ESXi-8.0U3b: h2.", a.CheckWords);
+        Assert.Equal(["h2"], a.Model.Tiles.Where(t => t.Attention).Select(t => t.Name));
     }
 
     [Fact]
