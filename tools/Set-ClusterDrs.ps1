@@ -25,7 +25,8 @@
         "fail":{"automate":"<error text>","restore":"<error text>"},
         "delaySeconds":{"check":0,"automate":0,"restore":0}}}}
     A VM's level is disabled, manual, partiallyAutomated or fullyAutomated. "fail" makes that action fail once the level
-    is handled, before the first rule or VM; "delaySeconds" makes the action wait first.
+    is handled, before the first rule or VM; "delaySeconds" makes the action wait first. A write replaces only this
+    cluster's entry, under a lock across processes, so lanes setting several clusters at once may share one file.
 #>
 param(
     [Parameter(Mandatory = $true)][ValidateSet('check', 'automate', 'restore')][string]$Action,
@@ -54,11 +55,22 @@ $blob = [Console]::In.ReadLine()
 # --- The cluster, read and changed either in the -Fake file or in vCenter ------------------------------------------
 
 if ($Fake) {
-    $store = Get-Content -Raw -LiteralPath $Fake | ConvertFrom-Json
+    # Every read and write of the file is held under one lock across processes, so lanes that set their clusters at
+    # once keep each other's changes.
+    $fakeLock = [System.Threading.Mutex]::new($false, 'DordatraDrsFake' + ((Resolve-Path -LiteralPath $Fake).Path -replace '[^A-Za-z0-9]', ''))
+    function Use-Fake([scriptblock]$Do) { [void]$fakeLock.WaitOne(); try { & $Do } finally { $fakeLock.ReleaseMutex() } }
+    $store = Use-Fake { Get-Content -Raw -LiteralPath $Fake | ConvertFrom-Json }
     $fakeCluster = $store.clusters.$Cluster
     if (-not $fakeCluster) { Send @{ ok = $false; error = "there is no cluster named '$Cluster' in $Fake" }; exit 1 }
     if ($fakeCluster.delaySeconds -and $fakeCluster.delaySeconds.$Action) { Start-Sleep -Seconds $fakeCluster.delaySeconds.$Action }
-    function Save { $store | ConvertTo-Json -Depth 10 | Set-Content -LiteralPath $Fake -Encoding UTF8 }
+    # The file as it is now, with only this cluster's entry replaced.
+    function Save {
+        Use-Fake {
+            $now = Get-Content -Raw -LiteralPath $Fake | ConvertFrom-Json
+            $now.clusters.$Cluster = $fakeCluster
+            $now | ConvertTo-Json -Depth 10 | Set-Content -LiteralPath $Fake -Encoding UTF8
+        }
+    }
     function Read-Drs {
         @{
             enabled = [bool]$fakeCluster.enabled; level = "$($fakeCluster.level)"

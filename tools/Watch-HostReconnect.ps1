@@ -20,12 +20,13 @@
     the vCenter line. PowerCLI's own certificate setting applies to the vCenter.
 
     -Fake <file> reads this JSON file in place of vCenter (the test setting ReconFake); no PowerCLI, no sign-in:
-    {"hosts":[{"name":"esx01","before":"Connected",
+    {"hosts":[{"name":"esx01","cluster":"CL01","before":"Connected",
         "timeline":[{"after":20,"state":"Disconnected","weak":"<the weak-password error, if vCenter recorded it>"}],
         "attempts":["weak","ok"]}]}
     "after" is seconds since the watch started; the host is "before" until its first timeline entry. Each reconnect
     attempt takes the next of "attempts": ok, weak, busy, auth, cert, managed, or an error text (none left: ok). A host
-    reconnected by the watch is Connected until its next timeline entry.
+    reconnected by the watch is Connected until its next timeline entry. A host that names its "cluster" is watched only
+    by the watch of that -Cluster; one that names none, by every watch.
 #>
 param(
     [Parameter(Mandatory = $true)][string]$Server,
@@ -64,7 +65,7 @@ $only = @($Hosts -split ',' | ForEach-Object { $_.Trim() } | Where-Object { $_ }
 # Read-Hosts gives @{ <name> = @{ state; weak } }; Connect-Host gives @{ kind = ok|busy|weak|auth|cert|managed|other; error }.
 
 if ($Fake) {
-    $fakeHosts = @((Get-Content -Raw -LiteralPath $Fake | ConvertFrom-Json).hosts)
+    $fakeHosts = @((Get-Content -Raw -LiteralPath $Fake | ConvertFrom-Json).hosts | Where-Object { $_ -and (-not $_.cluster -or $_.cluster -eq $Cluster) })
     $tried = @{}
     $reconnectedAt = @{}
     function Read-Hosts {

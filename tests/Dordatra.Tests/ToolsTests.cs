@@ -163,6 +163,20 @@ public class ToolsTests : IDisposable
     }
 
     [Fact]
+    public void TwoClustersSetAtOnceOnOneFileKeepBothChanges()
+    {
+        // Both runs read the file, wait, then write it.
+        var fake = Write("drs.json", """
+            {"clusters":{"CL01":{"enabled":true,"level":"manual","delaySeconds":{"automate":2}},
+                         "CL02":{"enabled":true,"level":"manual","delaySeconds":{"automate":2}}}}
+            """);
+        var runs = new[] { "CL01", "CL02" }.Select(c => Dordatra.Engine.Drs.Run(Repo.Pwsh, "automate", "vc01.example.test", c, "manual", "", "", "", fake));
+        Assert.All(Task.WhenAll(runs).GetAwaiter().GetResult(), r => Assert.True(r.Changed, r.Error));
+        var clusters = JsonNode.Parse(File.ReadAllText(fake))!["clusters"]!;
+        Assert.Equal(["fullyAutomated", "fullyAutomated"], new[] { "CL01", "CL02" }.Select(c => (string)clusters[c]!["level"]!));
+    }
+
+    [Fact]
     public void DrsFailuresUndoOrReportWhatIsLeft()
     {
         var fake = Write("drs.json", DrsFile);
@@ -253,11 +267,12 @@ public class ToolsTests : IDisposable
     {
         var fake = Write("recon.json", """
             {"hosts":[
-              {"name":"esx01.example.test","before":"Connected","timeline":[{"after":3,"state":"Disconnected","weak":"A general system error occurred: the password does not meet the requirements"}],"attempts":["weak","ok"]},
-              {"name":"esx02.example.test","before":"Disconnected"},
-              {"name":"esx03.example.test","before":"Connected","timeline":[{"after":3,"state":"Disconnected"}],"attempts":["managed"]},
-              {"name":"esx04.example.test","before":"Connected","timeline":[{"after":3,"state":"Disconnected"},{"after":14,"state":"Connected"}],"attempts":["busy","Timed out.","Timed out.","Timed out."]},
-              {"name":"esx05.example.test","before":"Connected","timeline":[{"after":14,"state":"Disconnected"}],"attempts":["auth"]}]}
+              {"cluster":"CL01","name":"esx01.example.test","before":"Connected","timeline":[{"after":3,"state":"Disconnected","weak":"A general system error occurred: the password does not meet the requirements"}],"attempts":["weak","ok"]},
+              {"cluster":"CL01","name":"esx02.example.test","before":"Disconnected"},
+              {"cluster":"CL01","name":"esx03.example.test","before":"Connected","timeline":[{"after":3,"state":"Disconnected"}],"attempts":["managed"]},
+              {"cluster":"CL01","name":"esx04.example.test","before":"Connected","timeline":[{"after":3,"state":"Disconnected"},{"after":14,"state":"Connected"}],"attempts":["busy","Timed out.","Timed out.","Timed out."]},
+              {"cluster":"CL01","name":"esx05.example.test","before":"Connected","timeline":[{"after":14,"state":"Disconnected"}],"attempts":["auth"]},
+              {"cluster":"CL02","name":"esx06.example.test","before":"Connected","timeline":[{"after":3,"state":"Disconnected"}]}]}
             """);
         var model = new RunModel(Tools.All.First(t => t.Id == "esxi"), new RunChoices());
         foreach (var n in new[] { "esx01", "esx02", "esx03", "esx04", "esx05" }) model.Tiles.Add(new TileVm(n + ".example.test", "CL01"));
@@ -286,6 +301,8 @@ public class ToolsTests : IDisposable
         Assert.Contains(notes, n => n.StartsWith("esx04.example.test: vCenter is already working on this host"));
         Assert.Contains(ReconText.GaveUp("esx04.example.test", 3, "other", "Timed out."), notes);
         Assert.Contains(notes, n => n.StartsWith("vCenter refused the ESXi root sign-in for esx05.example.test"));
+        // esx06 is another cluster's.
+        Assert.DoesNotContain(notes, n => n.Contains("esx06"));
     }
 
     // --- Install-Update.ps1 ------------------------------------------------------------------------------------------
