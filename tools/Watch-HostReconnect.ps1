@@ -65,7 +65,7 @@ $only = @($Hosts -split ',' | ForEach-Object { $_.Trim() } | Where-Object { $_ }
 # Read-Hosts gives @{ <name> = @{ state; weak } }; Connect-Host gives @{ kind = ok|busy|weak|auth|cert|managed|other; error }.
 
 if ($Fake) {
-    $fakeHosts = @((Get-Content -Raw -LiteralPath $Fake | ConvertFrom-Json).hosts | Where-Object { $_ -and (-not $_.cluster -or $_.cluster -eq $Cluster) })
+    $fakeHosts = @((Get-Content -Raw -LiteralPath $Fake | ConvertFrom-Json).hosts | Where-Object { -not $_.cluster -or $_.cluster -eq $Cluster })
     $tried = @{}
     $reconnectedAt = @{}
     function Read-Hosts {
