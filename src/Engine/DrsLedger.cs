@@ -91,8 +91,9 @@ public static class DrsLedger
             catch (Exception)
             {
                 // Some other app still holds it, so the rename is refused: set a copy aside instead.
+                // Neither could be made: the file stays unreadable, and is not overwritten.
                 try { File.Copy(FilePath, asidePath); movedAside = asidePath; copiedAside = contentKey; }
-                catch (Exception) { movedAside = ""; }
+                catch (Exception) { movedAside = ""; return null; }
             }
             return new List<Entry>();
         }

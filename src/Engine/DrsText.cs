@@ -214,13 +214,14 @@ public static class DrsText
     /// <summary>
     ///     The tool's reminder note from an earlier run was there but could not be read. The tool does not treat that as
     ///     "nothing was left": it says the check for DRS, its rules and its VM overrides is still needed, and where the
-    ///     unreadable note was kept (or that it could not be kept aside either - this run's note then replaces it).
+    ///     unreadable note was kept (or that it could not be kept aside either - it then stays as it is, and this run's note
+    ///     is not written).
     /// </summary>
     public static string NoteUnreadable(string keptAs) =>
         "The tool's reminder note from an earlier run could not be read, so the tool cannot say which clusters that run "
         + "left changed. In vCenter, check the DRS level, the DRS rules and the VM overrides of the clusters this tool "
         + "has patched before. "
-        + (keptAs.Length > 0 ? "The unreadable note was kept as '" + keptAs + "'." : "The unreadable note could not be kept aside either: this run's note replaces it.");
+        + (keptAs.Length > 0 ? "The unreadable note was kept as '" + keptAs + "'." : "The unreadable note could not be kept aside either: it stays as it is, and this run's note was not written.");
 
     /// <summary>DRS is off on the cluster, so none of its hosts was touched.</summary>
     public static string Off(string c) =>
@@ -336,12 +337,13 @@ public static class DrsText
             : sure
                 ? $"DRS on '{c}' is still Fully automated; it was {DrsResult.Words(was)}. Set it back in vCenter."
                 : $"DRS on '{c}' may still be Fully automated; it was {DrsResult.Words(was)}. Check it in vCenter and set it back.";
-        // With sure, the cluster is stated as still changed. Without it, the operator is asked to
+        // With sure, the cluster is stated as still changed, and "Everything else was put back" is
+        // said only when the rules are all that is left. Without it, the operator is asked to
         // check, because the script's report did not settle what is left.
         var rulesPart = rules.Count == 0
             ? ""
             : sure
-                ? $"{N(rules.Count)} on '{c}' {Is(rules.Count)} still switched off: {List(rules)}. Switch {It(rules.Count)} back on in vCenter. Everything else was put back."
+                ? $"{N(rules.Count)} on '{c}' {Is(rules.Count)} still switched off: {List(rules)}. Switch {It(rules.Count)} back on in vCenter.{(level.Length == 0 && vmPart.Length == 0 ? " Everything else was put back." : "")}"
                 : $"{N(rules.Count)} on '{c}' may still be switched off: {List(rules)}. Check {It(rules.Count)} in vCenter and switch {It(rules.Count)} back on.";
         // The reason is added even when every part is empty. Trim then drops the leading space it
         // would begin with, giving "Reason given: ...". Plain removes trailing full stops, so the

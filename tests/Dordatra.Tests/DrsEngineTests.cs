@@ -48,7 +48,7 @@ public class DrsEngineTests
     [Fact]
     public void LeftAndNarrowWordWhatMayStillBeChanged()
     {
-        Assert.Equal("DRS on 'C1' is still Fully automated; it was Manual. Set it back in vCenter. 1 DRS rule on 'C1' is still switched off: 'Keep app together' (keep together). Switch it back on in vCenter. Everything else was put back. Reason given: Timed out.",
+        Assert.Equal("DRS on 'C1' is still Fully automated; it was Manual. Set it back in vCenter. 1 DRS rule on 'C1' is still switched off: 'Keep app together' (keep together). Switch it back on in vCenter. Reason given: Timed out.",
             DrsText.Left("C1", "manual", [Together], " Timed out. ", sure: true));
         Assert.Equal("2 VM overrides on 'C1' may still be set to Fully automated: 'db1' (was Manual), 'web1' (was Disabled). Check them in vCenter (the cluster's Configure tab, VM Overrides) and set them back.",
             DrsText.Left("C1", "fullyAutomated", [], "", vms: [Db, Web]));
@@ -76,7 +76,7 @@ public class DrsEngineTests
     public void NoteUnreadableSaysWhereTheNoteWasKept()
     {
         Assert.EndsWith("The unreadable note was kept as '/x/a.json'.", DrsText.NoteUnreadable("/x/a.json"));
-        Assert.EndsWith("this run's note replaces it.", DrsText.NoteUnreadable(""));
+        Assert.EndsWith("this run's note was not written.", DrsText.NoteUnreadable(""));
     }
 }
 
@@ -125,6 +125,17 @@ public class DrsLedgerEngineTests
             DrsLedger.MarkSeen(aside);
             Assert.Empty(DrsLedger.UnreadableNotes());
             Assert.True(File.Exists(DrsLedger.SeenName(aside)));
+
+            // A folder so deep that the aside name is longer than a Linux path may be: the unreadable note can be
+            // neither renamed nor copied aside, so Add leaves it as it is.
+            var deep = home;
+            while (deep.Length < 3800) deep += "/" + new string('d', 200);
+            deep += "/" + new string('d', 4051 - deep.Length - 1);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(deep).FullName);
+            Directory.CreateDirectory(Path.GetDirectoryName(DrsLedger.FilePath)!);
+            File.WriteAllText(DrsLedger.FilePath, "[{ half written");
+            Assert.False(DrsLedger.Add("vc1", "C1", "manual"));
+            Assert.Equal(("", "[{ half written"), (DrsLedger.TakeMovedAside(), File.ReadAllText(DrsLedger.FilePath)));
         }
         finally
         {
