@@ -181,7 +181,14 @@ public sealed class ScriptRun
 
         CleanModulePath(info, Engine);
         process.StartInfo = info;
-        process.Start();
+        try { process.Start(); }
+        catch (Exception)
+        {
+            // No host will connect: both pipes are let go, which also ends the reply pipe's wait.
+            server.Dispose();
+            lock (replyLock) { replyServer?.Dispose(); replyServer = null; }
+            throw;
+        }
         // Captured once at start. Key injection and the console toggle always address this pid.
         ProcessId = process.Id;
 

@@ -250,6 +250,10 @@ public class BandTests : IDisposable
 
         Assert.Equal(["A:failed", "B:failed"], band.Lanes.Select(l => l.Label + ":" + l.State));
         Assert.StartsWith("its script could not be started", band.Lanes[0].Why);
+        // Its pipes were let go: a reply returns at once rather than waiting for a host to connect.
+        var reply = System.Diagnostics.Stopwatch.StartNew();
+        band.Lanes[0].Run.Reply("{}");
+        Assert.True(reply.Elapsed < TimeSpan.FromSeconds(2));
         Assert.Empty(band.Queue);
         Assert.True(band.Final);
         Assert.Equal("failed", combined.Phase);
