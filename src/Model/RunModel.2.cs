@@ -92,6 +92,8 @@ public sealed class RunModel : Observable
 
 	public void ShowKeys(IReadOnlyList<Choice> keys)
 	{
+		// Keys shown count as just seen, so ExpireKeys does not clear them at once.
+		keysSeen = DateTime.Now;
 		// The same keys in the same order leave the collection untouched, so bound buttons are not
 		// rebuilt on every call.
 		if (Keys.Count == keys.Count && Keys.Zip(keys).All(p => p.First == p.Second)) return;
@@ -1540,14 +1542,14 @@ public sealed class RunModel : Observable
 		var message = text;
 		try
 		{
-			// Text that is not JSON is shown as it is, at Info level.
+			// Text that is not JSON, or JSON that is not an object of text fields, is shown as it is.
 			using var doc = JsonDocument.Parse(text);
 			var root = doc.RootElement;
 			level = root.TryGetProperty("Level", out var l) ? l.GetString() ?? "Info" : "Info";
 			target = root.TryGetProperty("Target", out var tg) ? tg.GetString() ?? "" : "";
 			message = root.TryGetProperty("Message", out var msg) ? msg.GetString() ?? "" : text;
 		}
-		catch (JsonException)
+		catch (Exception e) when (e is JsonException or InvalidOperationException)
 		{
 		}
 

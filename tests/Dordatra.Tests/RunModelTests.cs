@@ -161,6 +161,10 @@ public class RunModelTests
         var m = Model("esxi");
         Feed(m, W("Press C to continue, or E to exit safely."), W("  O - Override the check"));
         Assert.Equal(["C Continue", "E Exit safely", "O Override the check"], m.Keys.Select(k => k.Answer + " " + k.Label));
+        var shown = new RunModel(m.Tool, new());
+        shown.ShowKeys(m.Keys.ToList());
+        shown.Tick();
+        Assert.Equal(3, shown.Keys.Count);
 
         Feed(m, W("  1) Retry"), W("  2) Skip it"), W("  10) Later"), Ask("Choose 1, 2 or 10"));
         Assert.Empty(m.Keys);
@@ -279,10 +283,11 @@ public class RunModelTests
 
         Feed(m, Answered, Info("Info", "vc1.example.test", "Connected (8.0.3)"), Info("Info", "vc1.example.test", "Upload finished"),
             Info("Info", "C1", "Removing pre-existing draft"), Info("Info", "C2", "Staged ESXi-8.0U3"), Info("Error", "C3", "Validation failed"),
-            Info("Warn", "C4", "Not vLCM-image-managed"), Ev(new { t = "info", x = "plain words", at = "10:00:00" }), End(0));
+            Info("Warn", "C4", "Not vLCM-image-managed"), Ev(new { t = "info", x = "plain words", at = "10:00:00" }),
+            Ev(new { t = "info", x = "42", at = "10:00:00" }), End(0));
         Assert.Equal(["C1 1 work", "C2 4 done", "C3 0 bad", "C4 0 skip"], m.Tiles.Select(t => $"{t.Name} {t.Step} {t.State}"));
         Assert.All(m.Tiles, t => Assert.Equal("vc1.example.test", t.Group));
-        Assert.True(Logged(m, "plain words") && Logged(m, "C3: Validation failed"));
+        Assert.True(Logged(m, "plain words") && Logged(m, "42") && Logged(m, "C3: Validation failed"));
         Assert.Equal("1 cluster given the new desired image.", m.Sub);
     }
 }
