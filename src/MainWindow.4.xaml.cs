@@ -52,6 +52,7 @@ public partial class MainWindow : Window
         // Separators are turned into '/' and the set ignores case, so entries stored with
         // backslashes or other casing still match the lookups below.
         var names = zip.Entries.Select(e => e.FullName.Replace('\\', '/')).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        ZipArchiveEntry Entry(string name) => zip.Entries.First(e => e.FullName.Replace('\\', '/').Equals(name, StringComparison.OrdinalIgnoreCase));
         // The package root is the folder holding both PackageMarker and VERSION. Cutting the
         // marker off leaves the prefix with its trailing slash ("pkg/MARKER" becomes "pkg/", a
         // root-level marker becomes ""). When several folders qualify, the shortest prefix (the
@@ -65,8 +66,8 @@ public partial class MainWindow : Window
         if (!names.Contains(rootDir + "MANIFEST.json"))
             throw new InvalidDataException("This ZIP has no MANIFEST.json, so it cannot be verified. Packages are built with tools\\Build-Package.ps1.");
         string version;
-        using (var s = new StreamReader(zip.GetEntry(rootDir + "VERSION")!.Open())) version = s.ReadToEnd().Trim();
-        using (var stream = zip.GetEntry(rootDir + "MANIFEST.json")!.Open())
+        using (var s = new StreamReader(Entry(rootDir + "VERSION").Open())) version = s.ReadToEnd().Trim();
+        using (var stream = Entry(rootDir + "MANIFEST.json").Open())
         using (var doc = JsonDocument.Parse(stream))
         {
             var m = doc.RootElement;

@@ -152,7 +152,7 @@ public sealed class PickDialog : ToolDialog
         var wasTicked = list.SelectedItems.Cast<Engine.LookupRow>().ToList();
         list.ItemsSource = shown;
         foreach (var r in wasTicked)
-            if (shown.Contains(r)) list.SelectedItems.Add(r);
+            if (shown.Contains(r)) { if (multi) list.SelectedItems.Add(r); else list.SelectedItem = r; }
         // selectedOnce makes SelectAll apply to the first non-empty list only. Later filter
         // changes never re-tick everything, and an empty first result leaves it waiting.
         if (SelectAll && !selectedOnce && shown.Count > 0)
