@@ -111,6 +111,8 @@ public sealed class ReconnectWatch
             if (!stopped) Events.Enqueue(new ReconEvent("ended"));
         };
 
+        // A watch started again after a Stop reports its own end.
+        stopped = false;
         try { p.Start(); }
         catch (Exception ex)
         {

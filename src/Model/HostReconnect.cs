@@ -63,9 +63,9 @@ public sealed class HostReconnect
             // A host can come back after it was left to a person in the same run:
             // the remembered word must not answer for it any more.
             t.ReconByHand = false;
-            // A status that still begins "Needs attention" has another reason, so its attention
-            // stays.
-            if (!t.Status.StartsWith("Needs attention", StringComparison.Ordinal)) t.Attention = false;
+            // A status that still begins "Needs attention", a host left in Maintenance mode or one
+            // with a note has another reason, so its attention stays.
+            if (!t.Status.StartsWith("Needs attention", StringComparison.Ordinal) && !t.Out && t.Note.Length == 0) t.Attention = false;
         }
     }
 
